@@ -8,8 +8,6 @@ using System.Collections.ObjectModel;
 using System.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using mcinterface;
-using mctool;
 
 namespace cynovia
 {

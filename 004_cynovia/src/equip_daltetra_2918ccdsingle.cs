@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.IO;
 using System.Linq;
-using mc_tool;
 using System.Windows.Threading;
 
 namespace cynovia

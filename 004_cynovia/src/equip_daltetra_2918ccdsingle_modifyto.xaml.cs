@@ -1,4 +1,3 @@
-using mc_interface;
 using System;
 using System.Windows;
 using System.Windows.Controls;

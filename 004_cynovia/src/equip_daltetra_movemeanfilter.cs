@@ -1,5 +1,4 @@
 using cynovia;
-using mc.tool;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

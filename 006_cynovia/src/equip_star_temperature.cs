@@ -5,7 +5,6 @@ using System.Threading;
 using System.Net;
 using System.Net.Sockets;
 using System.IO;
-using definedelegate;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Windows;

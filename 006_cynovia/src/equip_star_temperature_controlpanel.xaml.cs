@@ -2,7 +2,6 @@ using System.Windows.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using definedelegate;
 
 namespace cynovia
 {

@@ -1,5 +1,3 @@
-using mc_interface;
-using mc_tool;
 using Newtonsoft.Json;
 using System.Windows;
 using System.Windows.Forms;

@@ -22,7 +22,7 @@ namespace cynovia
         /// </summary>
         /// <param name="equip">设备名称</param>
         /// <param name="channel">通道名称</param>
-        /// <param name="category">数据类型。1:double,2:string,3:Array</param>
+        /// <param name="category">数据类型，见datacategory。1:bool,2:int,3:float,4:double,5:string,6:byte[],7:double[]</param>
         /// <param name="value">数据</param>
         public delegate void datadelegate(string equip, string channel, int category,object value);
         /// <summary>
@@ -35,5 +35,22 @@ namespace cynovia
         /// Reports a device's state as text under the device's name, with no category code.
         /// </summary>
         public delegate void statedelegate(string equip, string state);
+        /// <summary>
+        /// 数据类型代码
+        /// </summary>
+        public enum datacategory { datadouble = 4 }
+    }
+
+    /// <summary>
+    /// 数据类型代码，与definedelegate.datacategory相同
+    /// </summary>
+    public enum data_type { single_boolean = 1, single_int = 2, single_float = 3, single_double = 4, single_string = 5, single_bytes = 6, single_doublestring = 7 }
+
+    /// <summary>
+    /// 数据类型代码，与definedelegate.datacategory相同
+    /// </summary>
+    public class definedefine
+    {
+        public enum datatype { add7 = 1, integer = 2, single = 3, d_double = 4, str = 5, bytes = 6, d_doublearr = 7 }
     }
 }

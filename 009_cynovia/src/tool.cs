@@ -22,9 +22,8 @@ namespace cynovia
         /// <returns></returns>
         public static bool IsInt(string str)
         {
-            // Because of \d*, an empty string, "+" or "-" alone also match; a null str makes
-            // Regex.IsMatch throw.
-            string pattern = @"^[+-]?\d*$";
+            // At least one digit is needed; a null str makes Regex.IsMatch throw.
+            string pattern = @"^[+-]?\d+$";
             return Regex.IsMatch(str, pattern);
         }
 
