@@ -118,9 +118,6 @@ namespace cynovia
                                  , int.Parse(configurationobject["baud"].ToString()));
                             m_serialport.Open();
                         }
-                        m_exit = false;
-                        m_thread = new Thread(datareceive);
-                        m_thread.Start();
                         m_interval=int.Parse(configurationobject["interval"].ToString());
                         m_head = communicationtool.stringtohexbyte(configurationobject["head"].ToString());
                         m_dataindex = int.Parse(configurationobject["dataindex"].ToString());
@@ -137,6 +134,9 @@ namespace cynovia
   
                             m_outputs.Add(output);
                         }
+                        m_exit = false;
+                        m_thread = new Thread(datareceive);
+                        m_thread.Start();
 
 
                         if (stateevent != null) stateevent(m_equipname, state());
@@ -201,7 +201,8 @@ namespace cynovia
                     }
                     
                     
-                    int readindex = 0;
+                    // -1 until the header is found: a read without the header publishes nothing.
+                    int readindex = -1;
                     // With an empty header, values start at the fixed offset m_dataindex from the
                     // start of the buffer.
                     if (m_head.Length == 0) readindex = m_dataindex;
@@ -228,7 +229,7 @@ namespace cynovia
                         }
                         // m_dataindex counts from the first header byte, so it includes the header
                         // length.
-                        readindex += m_dataindex;
+                        if (readindex >= 0) readindex += m_dataindex;
                     }
                     // Outputs are read back to back in configuration order. A 2-byte output
                     // consumes 2 bytes, a 4-byte output 4, and any other datarnum consumes
