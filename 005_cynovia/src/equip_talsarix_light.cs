@@ -12,7 +12,7 @@ namespace cynovia
     /// <summary>
     /// Signal tower on one serial port at 9600 baud, with the port name taken from
     /// &lt;equipname&gt;_configuration.json. Timed actions are checked by a one-second
-    /// DispatcherTimer that exists only while the port is open.
+    /// DispatcherTimer on the application's dispatcher that exists only while the port is open.
     /// </summary>
     public class equip_talsarix_light:equip_interface
     {
@@ -191,7 +191,7 @@ namespace cynovia
                         m_serialport = new SerialPort(o["com"].ToString(), 9600);
                         m_serialport.Open();
                         //time watcher
-                        m_timer = new DispatcherTimer();
+                        m_timer = new DispatcherTimer(DispatcherPriority.Normal, Application.Current.Dispatcher);
                         m_timer.Interval = TimeSpan.FromMilliseconds(1000);
                         m_timer.Tick += m_timer_Tick;
                         m_timer.Start();

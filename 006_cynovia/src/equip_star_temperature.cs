@@ -46,7 +46,7 @@ namespace cynovia
 
         public Window configurationpage()
         {
-            return new equip_star_temperature_configuration(m_equipname);
+            return new equip_star_pressure_configuration(m_equipname);
         }
 
         public void updateconfiguration()
@@ -220,10 +220,10 @@ namespace cynovia
                     {
                         // The raw value is in tenths of a degree, offset by 50. For example, bytes
                         // 0x02 0x58 give 600, so 600 / 10 - 50 = 10.0.
-                        double temperature = ((double)(bytes[3] * 256 + bytes[4]) / 10.0) - 50.0;
+                        double temperature = convert(bytes[3] * 256 + bytes[4]);
 
                         if (null != dataevent)
-                            dataevent(m_equipname, "温度" + (index + 1), 4, temperature);
+                            dataevent(m_equipname, outputprefix + (index + 1), 4, temperature);
                     }
                 }
             }
@@ -238,7 +238,7 @@ namespace cynovia
         {
             List<string> outputs_ = new List<string>();
             for (int i = 1; i <= m_sensors.Count(); i++)
-                outputs_.Add("温度" + i);
+                outputs_.Add(outputprefix + i);
             return outputs_;
         }
 
@@ -262,6 +262,18 @@ namespace cynovia
         public void release()
         {
             action("通讯关闭", "");
+        }
+
+        /// <summary>
+        /// 输出名前缀
+        /// </summary>
+        protected virtual string outputprefix { get { return "温度"; } }
+        /// <summary>
+        /// 寄存器值换算为温度
+        /// </summary>
+        protected virtual double convert(int raw)
+        {
+            return raw / 10.0 - 50.0;
         }
 
         private string m_equipname = null;
