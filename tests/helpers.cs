@@ -61,6 +61,14 @@ namespace cynovia
             return found;
         }
 
+        /// <summary>
+        /// 数据链：本设备的输出接到另一设备的输入，如主程序所做
+        /// </summary>
+        public void link(string output, hosted to, string input)
+        {
+            equip.dataevent += (e, channel, category, value) => { if (channel == output) to.equip.input(input, category, value); };
+        }
+
         public bool logged(string text) { return wait.until(() => Array.Exists(logs.ToArray(), l => l.Contains(text))); }
     }
 }

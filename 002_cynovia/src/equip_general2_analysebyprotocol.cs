@@ -110,7 +110,7 @@ namespace cynovia
         #region 额外生成
         private string m_equipname=null;
 
-	private byte[] m_head=null;
+	private byte[] m_head=new byte[0];
 	private int m_dataindex=0;
         private ObservableCollection<equip_general2_analysebyprotocol_configuration.output> m_outputs = new ObservableCollection<equip_general2_analysebyprotocol_configuration.output>();
 

@@ -160,9 +160,8 @@ namespace cynovia
                     if (m_logevent != null) m_logevent(m_equipname + "无法关闭串口,因为已经处于关闭状态");
                     return false;
                 }
-                // The port is not closed here. It is closed by the receive thread after its
-                // current Read returns. With no ReadTimeout set, that Read can block until bytes
-                // arrive.
+                // The port is not closed here. It is closed by the receive thread at its next
+                // pass, within one interval.
                 m_exit = true;
                 m_isopen = false;
                 if (m_stateevent != null) m_stateevent(m_equipname, state());
@@ -178,7 +177,7 @@ namespace cynovia
         //control panel 
         public Window controlpanel()
         {
-            return new equip_general2_com_controlpanel(this);
+            return new equip_general2_tcpclient_controlpanel(this);
         }
 
         private void datareceive()
@@ -188,12 +187,13 @@ namespace cynovia
             byte[] buffer = new byte[40960];
             while (m_exit == false)
             {
-                int count;
+                int count = 0;
                 // Locks on the same object that input() locks on, so a write and a read never run
-                // on the port at the same time. A blocked Read therefore also holds up writes.
+                // on the port at the same time. Only what has arrived is read, so the lock is
+                // never held while waiting for the device.
                 lock (m_serialport)
                 {
-                    count = m_serialport.Read(buffer, 0, 40960);
+                    if (m_serialport.BytesToRead > 0) count = m_serialport.Read(buffer, 0, 40960);
                 }
                 // Copies only the bytes actually read, so listeners get an array of exactly count
                 // bytes.
@@ -204,7 +204,7 @@ namespace cynovia
                     isuse[i] = buffer[i];
                 }
 
-                if (m_dataevent != null) m_dataevent(m_equipname, "串口数据", (int)data_type.single_bytes, isuse); //回复是字节型
+                if (count > 0 && m_dataevent != null) m_dataevent(m_equipname, "串口数据", (int)data_type.single_bytes, isuse); //回复是字节型
 
                 System.Threading.Thread.Sleep(m_interval);
             }
