@@ -20,11 +20,7 @@ namespace cynovia
         string m_equipname = null;
 
         Socket m_tcpclient = null;
-        /// <summary>
-        /// Starts false, so state() reports open before any connect and the first open is refused
-        /// until a close has run.
-        /// </summary>
-        bool m_exitthread = false;
+        bool m_exitthread = true;
         Thread m_threadreceive = null;
 
         /// <summary>

@@ -15,12 +15,12 @@ namespace cynovia
 {
     /// <summary>
     /// Driver for the left/right edge sensors. m_exitthread doubles as the open/closed flag: false
-    /// means open, so a fresh instance reports "打开" until a successful open/close cycle sets it.
+    /// means open; a fresh instance is closed.
     /// </summary>
     public class equip_daltetra_1708ccdsingle : equip_interface
     {
         private string m_equipname = null;		  //设备名字
-        private bool m_exitthread = false;
+        private bool m_exitthread = true;
         private Socket m_tcpclientleft = null;    //左测量用的通讯socket
         private Thread m_threadreceiveleft = null;    //左测量用的消息线程
         private List<int> m_mainleft = new List<int>();
@@ -107,7 +107,7 @@ namespace cynovia
                         m_timer.Tick -= new EventHandler(m_timer_Tick);
                         m_timer.Stop();
                         m_timer = null;
-                        m_timer = new DispatcherTimer();
+                        m_timer = new DispatcherTimer(DispatcherPriority.Normal, Application.Current.Dispatcher);
                         m_timer.Interval = TimeSpan.FromMilliseconds(m_interval);
                         m_timer.Tick += new EventHandler(m_timer_Tick);
                         m_timer.Start();
@@ -126,8 +126,6 @@ namespace cynovia
         {
             if (actionname == "通讯打开")
             {
-                // Because m_exitthread starts false, the first "通讯打开" on a new instance is refused
-                // here; only after "通讯关闭" sets it true can the open path run.
                 if (m_exitthread == false)
                 {
                     if (logevent != null)
@@ -168,7 +166,7 @@ namespace cynovia
                         if (logevent != null)
                             logevent(m_equipname + "打开通讯端口:" + configurationdata["ipleft"].ToString() + ":" + configurationdata["portleft"].ToString() + ";" + configurationdata["ipright"].ToString() + ":" + configurationdata["portright"].ToString());
                         //开启定时器
-                        m_timer = new DispatcherTimer();
+                        m_timer = new DispatcherTimer(DispatcherPriority.Normal, Application.Current.Dispatcher);
                         m_timer.Interval = TimeSpan.FromMilliseconds(m_interval);
                         m_timer.Tick += new EventHandler(m_timer_Tick);
                         m_timer.Start();
@@ -296,7 +294,7 @@ namespace cynovia
         //控制面板
         public Window controlpanel()
         {
-            return new equip_daltetra_1708ccdsingle_controlpanel(this);
+            return new equip_daltetra_2918ccdsingle_controlpanel(this);
         }
         //接收数据线程左
         private void receivingdataleft()

@@ -50,7 +50,7 @@ namespace cynovia
         }
         public Window actionparameterpage(string actionname)
         {
-            if (actionname == "校准到") return new equip_daltetra_2918ccddouble_modifyto();
+            if (actionname == "校准到") return new equip_daltetra_1708ccddouble_modifyto();
             return null;
         }
         public Window configurationpage()
@@ -75,7 +75,7 @@ namespace cynovia
                         readcofficient(joconfiguration["front"].ToString(), joconfiguration["end"].ToString());
                         m_gauge = double.Parse(joconfiguration["gauge"].ToString());
                         m_modifyvalue = double.Parse(joconfiguration["modify"].ToString());
-                        if (logevent != null)logevent(m_equipname + "先关闭,更新配置后重新打开通讯端口" + joconfiguration["com"].ToString());
+                        if (logevent != null)logevent(m_equipname + "先关闭,更新配置后重新打开通讯端口" + joconfiguration["ip"].ToString() + ":" + joconfiguration["port"].ToString());
                     }
                 }
             }

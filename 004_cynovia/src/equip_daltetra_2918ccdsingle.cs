@@ -120,7 +120,7 @@ namespace cynovia
                         m_timer = null;
 
                         //定时器
-                        m_timer = new DispatcherTimer();
+                        m_timer = new DispatcherTimer(DispatcherPriority.Normal, Application.Current.Dispatcher);
                         m_timer.Interval = TimeSpan.FromMilliseconds(m_interval);
                         m_timer.Tick += m_timer_Tick;
                         m_timer.Start();
@@ -210,7 +210,7 @@ namespace cynovia
                         }
 
                         //定时器
-                        m_timer = new DispatcherTimer();
+                        m_timer = new DispatcherTimer(DispatcherPriority.Normal, Application.Current.Dispatcher);
                         m_timer.Interval = TimeSpan.FromMilliseconds(m_interval);
                         m_timer.Tick += m_timer_Tick;
                         m_timer.Start();

@@ -51,6 +51,8 @@ namespace cynovia
         public void setequipname(string equipname)
         {
             m_equipname = equipname;
+            //读取保存的设置
+            updateconfiguration();
         }
 
         /// <summary>
@@ -285,14 +287,13 @@ namespace cynovia
                 {
                     switch (category)
                     {
-                        // Only categories 2, 3 and 4 are queued; any other category on this
-                        // channel is ignored. The unboxing cast needs the boxed value to be
-                        // exactly a double, otherwise it throws in the caller's thread.
+                        // Only categories 2, 3 and 4 (int, float, double) are queued; any other
+                        // category on this channel is ignored.
                         case 2:
                         case 3:
                         case 4:
                             {
-                                m_queue.Enqueue((double)value);
+                                m_queue.Enqueue(Convert.ToDouble(value));
                                 break;
                             }
                     }

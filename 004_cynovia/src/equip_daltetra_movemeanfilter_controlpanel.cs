@@ -29,8 +29,8 @@ namespace cynovia
         {
             if (textblockqueuenumber == null) return;
             textblockqueuenumber.Text = e.NewValue.ToString();
-            // The slider value is a double, so unless the slider snaps to whole steps the driver
-            // can receive a fractional count such as "3.5".
+            // The slider snaps to whole steps from 1 to 1024, the range the configuration window
+            // allows, so the driver receives a whole count.
             m_equip.action("移动平均滤波队列数量设置", e.NewValue.ToString());
         }
         private void Window_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)

@@ -573,7 +573,7 @@ namespace cynovia
         }
 
         /// <summary>
-        /// Runs once a second on the dispatcher of the thread that called 通讯打开. The off goes out on
+        /// Runs once a second on the application's dispatcher. The off goes out on
         /// the first tick where elapsed time is strictly above the interval. With 5 it comes 5 to 6
         /// s after the on; with 0 it comes on the first tick.
         /// </summary>
