@@ -253,7 +253,7 @@ namespace cynovia
             else if (actionname == "设置间距")
             {
                 if (logevent != null)
-                    logevent(m_equipname + "校准到" + actionparameter);
+                    logevent(m_equipname + "设置间距" + actionparameter);
                 try
                 {
                     // A bad number throws here before the file is touched. The value is stored
