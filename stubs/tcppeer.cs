@@ -23,6 +23,10 @@ namespace cynovia
         /// </summary>
         public Func<byte[], byte[]> reply;
         public volatile byte[] push;
+        /// <summary>
+        /// 已断开的客户端数
+        /// </summary>
+        public volatile int disconnects = 0;
         public int pushinterval = 50;
         public int port { get { return ((IPEndPoint)m_listener.LocalEndpoint).Port; } }
 
@@ -69,6 +73,7 @@ namespace cynovia
                     byte[] answer = reply == null ? null : reply(data);
                     if (answer != null && answer.Length > 0) client.Send(answer);
                 }
+                if (!m_exit) disconnects++;
             }
             catch (SocketException) { }
             catch (ObjectDisposedException) { }

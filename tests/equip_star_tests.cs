@@ -48,6 +48,7 @@ namespace cynovia
                 Assert.Equal(56.0, pressure.value("压力2"));
                 Assert.Equal(new[] { "压力1", "压力2" }, pressure.equip.outputs());
                 pressure.equip.release();
+                Assert.True(wait.until(() => peer.disconnects == 1));
             }
         }
     }

@@ -330,7 +330,7 @@ namespace cynovia
         {
         }
         /// <summary>
-        /// Reports open whenever the exit flag is false, including before the first connect.
+        /// Reports open whenever the exit flag is false.
         /// </summary>
         public string state()
         {

@@ -1,0 +1,100 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace cynovia
+{
+    public class equip_daltetra_tests
+    {
+        static readonly byte[] doubleframe1708 = { 0xFA, 0x03, 0x0A, 0x0A, 0x00, 0x00, 0x00 };
+        static readonly byte[] doubleframe2918 = { 0xFF, 0x03, 0x0A, 0x0A, 0x00, 0x00, 0x00, 0x00 };
+
+        /// <summary>
+        /// 两帧一次推送：帧头后有整帧才算
+        /// </summary>
+        static void doubleccd(equip_interface equip, string name, byte[] frame)
+        {
+            File.WriteAllText("polynomial.txt", "0\n0.01\n0\n0\n0\n");
+            using (tcppeer peer = new tcppeer(null, frame.Concat(frame).ToArray()))
+            {
+                hosted ccd = new hosted(equip, name, "ip", "127.0.0.1", "port", peer.port.ToString(),
+                    "front", "polynomial.txt", "end", "polynomial.txt", "gauge", "10", "modify", "0");
+                Assert.Equal("关闭", ccd.equip.state());
+                Assert.True(ccd.equip.action("通讯打开", ""));
+                Assert.Equal("打开", ccd.equip.state());
+                Assert.Equal(18.86, (double)ccd.value("通道1", v => (double)v > 0), 6);
+                ccd.equip.action("校准到", "20");
+                Assert.Equal(20.0, (double)ccd.value("通道1", v => Math.Abs((double)v - 20) < 1e-6), 6);
+                Assert.Equal("1.140", JObject.Parse(File.ReadAllText(name + "_configuration.json"))["modify"].ToString());
+                ccd.equip.release();
+                Assert.True(wait.until(() => peer.disconnects == 1));
+            }
+        }
+
+        [Fact]
+        public void ccd1708double_opens_new_and_calibrates()
+        {
+            doubleccd(new equip_daltetra_1708ccddouble(), "ccd1708double", doubleframe1708);
+        }
+
+        [Fact]
+        public void ccd2918double_opens_new_and_calibrates()
+        {
+            doubleccd(new equip_daltetra_2918ccddouble(), "ccd2918double", doubleframe2918);
+        }
+
+        [Fact]
+        public void wave_requests_its_channel_and_shows_the_waveform()
+        {
+            byte[] waveform = new byte[10881];
+            waveform[0] = 0xFF;
+            waveform[1] = 0xFF;
+            for (int i = 2; i < waveform.Length; i++) waveform[i] = (byte)(i % 200);
+            using (tcppeer peer = new tcppeer(data => data.Length == 2 && data[1] == 0x0A ? waveform
+                : data.Length == 2 && data[1] == 0x0B ? new byte[] { 0xFF, 0x00, 0x08, 1, 2, 3, 4, 5, 0 } : null))
+            {
+                hosted wave = new hosted(new equip_daltetra_2918ccdwave(), "wave", "ip", "127.0.0.1", "port", peer.port.ToString());
+                wave.equip.action("启动", "3");
+                Assert.True(wait.until(() => wave.panel.Any(p => p.Item1 == "wave"), 10000));
+                byte[] frame = (byte[])wave.panel.First(p => p.Item1 == "wave").Item2;
+                Assert.Equal(10880, frame.Length);
+                Assert.Equal(waveform.Skip(1).ToArray(), frame);
+                Assert.Equal(new byte[] { 0x08, 1, 2, 3, 4, 5 }, wave.panel.First(p => p.Item1 == "status").Item2);
+                byte[] sent = peer.receivedbytes();
+                Assert.Equal(new byte[] { 0x83, 0x0B, 0x83, 0x08, 0x83, 0x0A, 0x83, 0x08 }, sent.Take(8).ToArray());
+                peer.clear();
+                wave.equip.action("设置光强", "3");
+                Assert.True(wait.until(() => peer.receivedbytes().Length > 0));
+                Assert.Equal(new byte[] { 0x83, 0x63 }, peer.receivedbytes().Take(2).ToArray());
+                wave.equip.action("停止", null);
+                Assert.True(wait.until(() => peer.disconnects == 1));
+            }
+        }
+
+        [Fact]
+        public void filter_smooths_refills_on_a_jump_and_keeps_its_settings()
+        {
+            hosted filter = new hosted(new equip_daltetra_movemeanfilter(), "filter", "threshold", "0.1", "queuenumber", "4");
+            foreach (double v in new[] { 5, 5, 5.04, 9 }) filter.equip.input("滤波输入通道1", 4, v);
+            Assert.True(wait.until(() => filter.data.Count == 4));
+            Assert.Equal(new[] { 5, 5, 5.01, 9 }, filter.data.Select(d => Math.Round((double)d.Item3, 6)));
+            filter.equip.input("滤波输入通道1", 3, 9.04f);
+            filter.equip.input("滤波输入通道1", 2, 9);
+            Assert.True(wait.until(() => filter.data.Count == 6));
+            Assert.Equal(9.01, (double)filter.data.ToArray()[4].Item3, 5);
+            filter.equip.action("移动平均滤波队列数量设置", "2");
+            filter.equip.action("移动平均滤波阈值设置", "5");
+            filter.equip.input("滤波输入通道1", 4, 13.0);
+            Assert.True(wait.until(() => filter.data.Count == 7));
+            Assert.Equal(11.0, filter.data.ToArray()[6].Item3);
+            filter.equip.action("保存设置到文件", "");
+            JObject saved = JObject.Parse(File.ReadAllText("filter_configuration.json"));
+            Assert.Equal("5.000", saved["threshold"].ToString());
+            Assert.Equal("2", saved["queuenumber"].ToString());
+            filter.equip.release();
+        }
+    }
+}
