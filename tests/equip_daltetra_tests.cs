@@ -46,13 +46,19 @@ namespace cynovia
             doubleccd(new equip_daltetra_2918ccddouble(), "ccd2918double", doubleframe2918);
         }
 
-        [Fact]
-        public void wave_requests_its_channel_and_shows_the_waveform()
+        static byte[] waveform()
         {
             byte[] waveform = new byte[10881];
             waveform[0] = 0xFF;
             waveform[1] = 0xFF;
             for (int i = 2; i < waveform.Length; i++) waveform[i] = (byte)(i % 200);
+            return waveform;
+        }
+
+        [Fact]
+        public void wave_requests_its_channel_and_shows_the_waveform()
+        {
+            byte[] waveform = equip_daltetra_tests.waveform();
             using (tcppeer peer = new tcppeer(data => data.Length == 2 && data[1] == 0x0A ? waveform
                 : data.Length == 2 && data[1] == 0x0B ? new byte[] { 0xFF, 0x00, 0x08, 1, 2, 3, 4, 5, 0 } : null))
             {
@@ -95,6 +101,75 @@ namespace cynovia
             Assert.Equal("5.000", saved["threshold"].ToString());
             Assert.Equal("2", saved["queuenumber"].ToString());
             filter.equip.release();
+        }
+    
+        /// <summary>
+        /// 跑数：启动报参数和步长，自动跑数每步到位后记录一次边沿并走下一步，到头两个命令，停止断开各连接
+        /// </summary>
+        static void rundata(equip_interface equip, string name, string parameter, byte[] frame, bool single, bool wave)
+        {
+            byte[] pushed = frame.Concat(frame).ToArray();
+            byte[] waveform = equip_daltetra_tests.waveform();
+            using (tcppeer motor = new tcppeer(data => data.Select(b => (byte)0x55).ToArray()))
+            using (tcppeer ccd1 = new tcppeer(null, pushed))
+            using (tcppeer ccd2 = new tcppeer(null, pushed))
+            using (tcppeer wavepeer = new tcppeer(data => data.Length == 2 && data[1] == 0x0A ? waveform : null))
+            {
+                tcppeer[] peers = single ? new[] { motor, ccd1, ccd2 } : new[] { motor, ccd1 };
+                hosted bench = new hosted(equip, name, "motorip", "127.0.0.1", "motorport", motor.port.ToString(),
+                    "leftdataip", "127.0.0.1", "leftdataport", ccd1.port.ToString(), "rightdataip", "127.0.0.1", "rightdataport", ccd2.port.ToString(),
+                    "doubledataip", "127.0.0.1", "doubledataport", ccd1.port.ToString(), "waveip", "127.0.0.1", "waveport", wavepeer.port.ToString(),
+                    "interval", "2.5", "gauge", "10", "step", "0.5");
+                bench.equip.action("启动", "");
+                Assert.Equal(single ? 2.5 : 10.0, Convert.ToDouble(bench.panel.First(p => p.Item1 == parameter).Item2));
+                Assert.Equal(0.5, bench.panel.First(p => p.Item1 == "step").Item2);
+                Assert.True(wait.until(() => bench.panel.Any(p => p.Item1 == "ccdrealdata")));
+                bench.equip.action("自动跑数", "");
+                Assert.True(wait.until(() => bench.panel.Count(p => p.Item1 == "ccdready") >= 2));
+                bench.equip.action("停止自动跑数", "");
+                var record = (System.Collections.Generic.Dictionary<string, object>)bench.panel.First(p => p.Item1 == "ccdready").Item2;
+                Assert.Equal(400, record["edge1"]);
+                Assert.Equal(single ? 400 : 656, record["edge2"]);
+                Assert.True(motor.receivedbytes().Count(b => b == 0x71) >= 2);
+                Thread.Sleep(100);
+                motor.clear();
+                bench.equip.action("前进到头", "");
+                bench.equip.action("后退到头", "");
+                Assert.True(wait.until(() => motor.receivedbytes().Length == 2));
+                Assert.Equal(new byte[] { 0x64, 0x72 }, motor.receivedbytes());
+                if (wave)
+                {
+                    Assert.True(wait.until(() => bench.panel.Any(p => p.Item1.StartsWith("wavechange")), 10000));
+                    Assert.Equal(new byte[] { 0x81, 0x0A }, wavepeer.receivedbytes().Take(2).ToArray());
+                    peers = peers.Concat(new[] { wavepeer }).ToArray();
+                }
+                bench.equip.action("停止", "");
+                Assert.True(wait.until(() => peers.All(p => p.disconnects == 1)));
+            }
+        }
+
+        [Fact]
+        public void rundata1708single_runs_steps_and_stops()
+        {
+            rundata(new equip_daltetra_1708singlerundata(), "rundata1708single", "interval", new byte[] { 0xFA, 0x03, 0x10, 0, 0, 0 }, true, false);
+        }
+
+        [Fact]
+        public void rundata1708double_runs_steps_and_stops()
+        {
+            rundata(new equip_daltetra_1708doublerundata(), "rundata1708double", "gauge", new byte[] { 0xFA, 0x03, 0x10, 0x05, 0x10, 0, 0 }, false, false);
+        }
+
+        [Fact]
+        public void rundata2918single_runs_steps_shows_waves_and_stops()
+        {
+            rundata(new equip_daltetra_2918singlerundata(), "rundata2918single", "interval", new byte[] { 0xFF, 0x03, 0x10, 0, 0, 0, 0, 0 }, true, true);
+        }
+
+        [Fact]
+        public void rundata2918double_runs_steps_shows_its_wave_and_stops()
+        {
+            rundata(new equip_daltetra_2918doublerundata(), "rundata2918double", "gauge", new byte[] { 0xFF, 0x03, 0x10, 0x05, 0x10, 0, 0, 0 }, false, true);
         }
     }
 }
