@@ -171,5 +171,42 @@ namespace cynovia
         {
             rundata(new equip_daltetra_2918doublerundata(), "rundata2918double", "gauge", new byte[] { 0xFF, 0x03, 0x10, 0x05, 0x10, 0, 0, 0 }, false, true);
         }
+    
+        [Fact]
+        public void led_shows_panel_and_chain_values_over_modbus()
+        {
+            modbusslave slave = new modbusslave();
+            using (tcppeer peer = new tcppeer(slave.handle))
+            {
+                hosted led = new hosted(new equip_daltetra_led(), "ledmodbus", "communication", "tcp", "ip", "127.0.0.1", "port", peer.port.ToString(),
+                    "protocol", "modbus", "totalnumber", "6", "accuracy", "2");
+                led.equip.action("模拟输入通道2", "12.34");
+                Assert.Empty(peer.receivedbytes());
+                led.equip.action("通讯打开", "");
+                Assert.False(led.equip.action("通讯打开", ""));
+                led.equip.action("模拟输入通道2", "12.34");
+                led.equip.input("输入通道1", 3, 5.5f);
+                led.equip.input("输入通道3", 5, "7");
+                Assert.True(wait.until(() => slave.registers(1)[1] == 550));
+                Assert.Equal(new ushort[] { 0, 1234 }, slave.registers(2).Take(2).ToArray());
+                Assert.Equal(0, slave.registers(3)[1]);
+                led.equip.release();
+            }
+        }
+
+        [Fact]
+        public void led_sends_an_ascii_line()
+        {
+            using (tcppeer peer = new tcppeer())
+            {
+                hosted led = new hosted(new equip_daltetra_led(), "ledascii", "communication", "tcp", "ip", "127.0.0.1", "port", peer.port.ToString(),
+                    "protocol", "ascii", "totalnumber", "6", "accuracy", "2");
+                led.equip.action("通讯打开", "");
+                led.equip.action("模拟输入通道2", "12.34");
+                Assert.True(wait.until(() => peer.receivedbytes().Length == 11));
+                Assert.Equal("2,0012.34\r\n", System.Text.Encoding.ASCII.GetString(peer.receivedbytes()));
+                led.equip.release();
+            }
+        }
     }
 }
