@@ -115,6 +115,8 @@ namespace cynovia
             using (tcppeer ccd2 = new tcppeer(null, pushed))
             using (tcppeer wavepeer = new tcppeer(data => data.Length == 2 && data[1] == 0x0A ? waveform : null))
             {
+                // the single benches take a reading only when both sides sent within one 10 ms pass
+                ccd1.pushinterval = ccd2.pushinterval = 5;
                 tcppeer[] peers = single ? new[] { motor, ccd1, ccd2 } : new[] { motor, ccd1 };
                 hosted bench = new hosted(equip, name, "motorip", "127.0.0.1", "motorport", motor.port.ToString(),
                     "leftdataip", "127.0.0.1", "leftdataport", ccd1.port.ToString(), "rightdataip", "127.0.0.1", "rightdataport", ccd2.port.ToString(),
