@@ -93,9 +93,9 @@ namespace cynovia
                         Assembly a = Assembly.Load(treedata.Library);
                         if (a != null)
                         {
-                            // The class is always looked up in the "mc" namespace of the named
+                            // The class is looked up in the code's namespace of the named
                             // assembly.
-                            v = (equip_interface)a.CreateInstance("mc." + treedata.Class);
+                            v = (equip_interface)a.CreateInstance("cynovia." + treedata.Class);
                             if (v != null)
                             {
                                 v.setequipname(node.Name);//send equip name to equip class
@@ -257,7 +257,7 @@ namespace cynovia
                     Assembly a = Assembly.Load(treedata.Library);
                     if (a != null)
                     {
-                        v = (equip_interface)a.CreateInstance("mc." + treedata.Class);
+                        v = (equip_interface)a.CreateInstance("cynovia." + treedata.Class);
                         if (v != null)
                         {
                             v.setequipname(ec.textBoxequipname.Text.Trim());//send equip name to equip class
@@ -304,6 +304,9 @@ namespace cynovia
                 object_mod.Add("template", planitem.Name);
                 object_mod.Add("library", planitem.Library);
                 object_mod.Add("class", planitem.Class);
+                // The device's data chains stay with it.
+                if (equip[treedataselected.RealName]?["output"] != null)
+                    object_mod.Add("output", equip[treedataselected.RealName]["output"]);
                 equip[treedataselected.RealName] = object_mod;
 
                 using (StreamWriter sw = new StreamWriter("equip.json"))
@@ -740,6 +743,7 @@ namespace cynovia
             if (m_plans.ContainsKey(m_nowexecutingplan) == false)
             {
                 log("该名称没有对应执行方案内容,无法执行");
+                endplan();
                 return;
             }
 
@@ -747,12 +751,12 @@ namespace cynovia
             if (planitems == null || planitems.Count() == 0)
             {
                 log("执行方案内容为空,无法执行");
+                endplan();
                 return;
             }
 
             // Steps run in ascending index order; jumps move i to the target's list position and
-            // then back one so the loop's i++ lands on it. When the target is at position 0, i
-            // stays 0 and the next pass runs position 1, so a jump to the first step skips it.
+            // then back one so the loop's i++ lands on it.
             for (int i = 0; i < planitems.Count(); i++)
             {
                 if (m_playingplan == false) break;
@@ -769,8 +773,7 @@ namespace cynovia
                         var jumpitem = planitems.Where(p => p.index == int.Parse(currentplanitem.actionparameter));
                         if (jumpitem.Any())
                         {
-                            i = planitems.IndexOf(jumpitem.First());
-                            if (i > 0) i--;
+                            i = planitems.IndexOf(jumpitem.First()) - 1;
                         }
                     }
                     else
@@ -829,8 +832,7 @@ namespace cynovia
                                 var notconditionitem = planitems.Where(p => p.index == currentplanitem.notcondition);
                                 if (notconditionitem.Any())
                                 {
-                                    i = planitems.IndexOf(notconditionitem.First());
-                                    if (i > 0) i--;
+                                    i = planitems.IndexOf(notconditionitem.First()) - 1;
                                     success = true;
                                     break;
                                 }
@@ -847,6 +849,7 @@ namespace cynovia
                         else if (n >= 180)
                         {
                             log("动作执行超时了也没有完成,执行方案退出执行");
+                            endplan();
                             return;
                         }
 
@@ -855,8 +858,7 @@ namespace cynovia
                             var jumpitem = planitems.Where(p => p.index == int.Parse(currentplanitem.actionparameter));
                             if (jumpitem.Any())
                             {
-                                i = planitems.IndexOf(jumpitem.First());
-                                if (i > 0) i--;
+                                i = planitems.IndexOf(jumpitem.First()) - 1;
                             }
                         }
                         else
@@ -875,13 +877,18 @@ namespace cynovia
 
             // m_playingplan still true means the loop ran to the end; false means the button or a
             // stop cleared it.
-            if (m_playingplan)
-            {
-                log("执行方案[" + m_nowexecutingplan + "]执行完成");
-                m_playingplan = false;
-            }
+            if (m_playingplan) log("执行方案[" + m_nowexecutingplan + "]执行完成");
             else log("执行方案[" + m_nowexecutingplan + "]终止执行");
+            endplan();
+        }
 
+        /// <summary>
+        /// Ends a plan run: no plan is playing any more, and the plan button gets its normal style
+        /// back.
+        /// </summary>
+        private void endplan()
+        {
+            m_playingplan = false;
             // Restore the normal style on the plan button by matching its text, since the thread
             // has no reference to the button that started it.
             this.Dispatcher.Invoke(new Action(() =>

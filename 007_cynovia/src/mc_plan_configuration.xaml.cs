@@ -165,12 +165,47 @@ namespace cynovia
 
         private void buttonmodplan_Click(object sender, RoutedEventArgs e)
         {
-            // Only the selection is checked. A plan name cannot be changed here.
             if (listBoxplans.SelectedIndex == -1)
             {
                 messforyou win1 = new messforyou("请选中修改项");
                 win1.Show();
                 return;
+            }
+            if (textboxplanname.Text.Trim() == "")
+            {
+                messforyou win1 = new messforyou("请输入执行方案名称");
+                win1.Show();
+                return;
+            }
+
+            ListBoxItem tagetitem = (ListBoxItem)(listBoxplans.SelectedItem);
+            JObject o = null;
+            using (JsonTextReader reader = new JsonTextReader(File.OpenText("plan.json")))
+            {
+                o = (JObject)JToken.ReadFrom(reader);
+            }
+            if (o[textboxplanname.Text.Trim()] != null)
+            {
+                messforyou win1 = new messforyou("该执行方案名称已经存在");
+                win1.Show();
+                return;
+            }
+
+            // The plan keeps its steps and its place in the file under the new name.
+            JProperty plan = o.Property(tagetitem.Content.ToString());
+            JProperty renamed = new JProperty(textboxplanname.Text.Trim(), plan == null ? new JObject() : plan.Value);
+            if (plan == null) o.Add(renamed);
+            else plan.Replace(renamed);
+            tagetitem.Content = textboxplanname.Text.Trim();
+
+            //保存配置文件
+            using (StreamWriter sw = new StreamWriter("plan.json"))
+            {
+                using (JsonWriter writer = new JsonTextWriter(sw))
+                {
+                    writer.Formatting = Formatting.Indented;
+                    o.WriteTo(writer);
+                }
             }
         }
 
