@@ -1,6 +1,6 @@
 // The plug-ins' classes implement equip_interface, whose methods name Window, so loading one
 // resolves PresentationFramework. Linux has no WPF runtime: the tests hand the loader the WPF
-// reference assemblies of the SDK's targeting pack (copied to wpfref/ as .ref files), with their
+// reference assemblies of the SDK's targeting pack (copied to wpfref/ as .ref files by tests.csproj), with their
 // ReferenceAssemblyAttribute name blotted in memory so the loader takes them, in a context of
 // their own (the runtime's WindowsBase facade holds that name in the default one). Their method
 // bodies throw, so WPF still does not run: a test that touches a WPF type fails.
