@@ -9,7 +9,7 @@ using Newtonsoft.Json.Linq;
 namespace cynovia
 {
     /// <summary>
-    /// 汇川伺服电机：串口Modbus RTU，配置文件&lt;equipname&gt;_configuration.json中的com、baud、equipnumber。
+    /// 伺服电机：串口Modbus RTU，配置文件&lt;equipname&gt;_configuration.json中的com、baud、equipnumber。
     /// 移动到：使能、写目标位置（32位，两个寄存器，高字在前）、启动；解除使能使电机停下。
     /// </summary>
     public class equip_inovance_motor : equip_interface
