@@ -1,5 +1,4 @@
 using System.IO;
-using System.Reflection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -8,7 +7,7 @@ namespace cynovia
     public class mc_tests
     {
         /// <summary>
-        /// 主程序加载设备的方式：Assembly.Load(library)，CreateInstance("cynovia." + class)
+        /// 主程序加载设备的方式：模板的library和class交给设备树节点创建设备对象
         /// </summary>
         [Fact]
         public void every_template_loads_as_a_device()
@@ -17,10 +16,10 @@ namespace cynovia
             Assert.Equal(25, templates.Count);
             foreach (JToken template in templates)
             {
-                Assembly a = Assembly.Load(template["library"].ToString());
-                object equip = a.CreateInstance("cynovia." + template["class"]);
-                Assert.True(equip is equip_interface, template["class"].ToString());
-                ((equip_interface)equip).release();
+                itemtreedata treedata = new itemtreedata { Library = template["library"].ToString(), Class = template["class"].ToString() };
+                equip_interface equip = treedata.createinstance();
+                Assert.True(equip != null, treedata.Class);
+                equip.release();
             }
         }
     }

@@ -1,3 +1,5 @@
+using System.Reflection;
+
 namespace cynovia
 {
     /// <summary>
@@ -20,5 +22,13 @@ namespace cynovia
         public string Library { get; set; }
         public string Class { get; set; }
         public object Tag { get; set; }
+
+        /// <summary>
+        /// 创建设备对象：Library程序集中代码命名空间下的Class类
+        /// </summary>
+        public equip_interface createinstance()
+        {
+            return (equip_interface)Assembly.Load(Library).CreateInstance("cynovia." + Class);
+        }
     }
 }

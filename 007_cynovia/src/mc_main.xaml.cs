@@ -90,22 +90,16 @@ namespace cynovia
                     equip_interface v = null;
                     try 
                     { 
-                        Assembly a = Assembly.Load(treedata.Library);
-                        if (a != null)
+                        v = treedata.createinstance();
+                        if (v != null)
                         {
-                            // The class is looked up in the code's namespace of the named
-                            // assembly.
-                            v = (equip_interface)a.CreateInstance("cynovia." + treedata.Class);
-                            if (v != null)
-                            {
-                                v.setequipname(node.Name);//send equip name to equip class
-                                //注册事件
-                                v.logevent += instance_logevent;//register log event
-                                v.dataevent += instance_dataevent;//register data event
-                                v.stateevent += instance_stateevent;
+                            v.setequipname(node.Name);//send equip name to equip class
+                            //注册事件
+                            v.logevent += instance_logevent;//register log event
+                            v.dataevent += instance_dataevent;//register data event
+                            v.stateevent += instance_stateevent;
 
-                                treedata.Name = node.Name + "-" + v.state();
-                            }
+                            treedata.Name = node.Name + "-" + v.state();
                         }
                     }
                     catch 
@@ -254,19 +248,15 @@ namespace cynovia
                 equip_interface v = null;
                 try
                 {
-                    Assembly a = Assembly.Load(treedata.Library);
-                    if (a != null)
+                    v = treedata.createinstance();
+                    if (v != null)
                     {
-                        v = (equip_interface)a.CreateInstance("cynovia." + treedata.Class);
-                        if (v != null)
-                        {
-                            v.setequipname(ec.textBoxequipname.Text.Trim());//send equip name to equip class
-                            //注册事件
-                            v.logevent += instance_logevent;//register log event
-                            v.dataevent += instance_dataevent;//register data event
-                            v.stateevent += instance_stateevent;
-                            treedata.Name = ec.textBoxequipname.Text.Trim() + "-" + v.state();
-                        }
+                        v.setequipname(ec.textBoxequipname.Text.Trim());//send equip name to equip class
+                        //注册事件
+                        v.logevent += instance_logevent;//register log event
+                        v.dataevent += instance_dataevent;//register data event
+                        v.stateevent += instance_stateevent;
+                        treedata.Name = ec.textBoxequipname.Text.Trim() + "-" + v.state();
                     }
                 }
                 catch
