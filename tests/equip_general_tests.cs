@@ -46,8 +46,12 @@ namespace cynovia
                 pair.send(System.Text.Encoding.ASCII.GetBytes("hello"));
                 Assert.True(wait.until(() => com.panel.Any(p => p.Item1 == "receivedata")));
                 Assert.Equal("hello", com.panel.First(p => p.Item1 == "receivedata").Item2);
+                Thread.Sleep(1200);
                 com.equip.release();
                 Thread.Sleep(1200);
+                pair.send(System.Text.Encoding.ASCII.GetBytes("late"));
+                Thread.Sleep(1500);
+                Assert.Single(com.panel.Where(p => p.Item1 == "receivedata"));
             }
         }
 

@@ -143,8 +143,7 @@ namespace cynovia
                 if(m_isopen)
                 {
                     // The port is not closed here; the receive thread sees m_exit on its next loop
-                    // pass and closes it, so the close can lag by up to one blocking Read plus the
-                    // one-second sleep.
+                    // pass and closes it, so the close lags by at most the one-second sleep.
                     m_exit = true;
                     m_isopen = false;
                 }
@@ -254,9 +253,8 @@ namespace cynovia
             byte[] buffer = new byte[40960];
             while(!m_exit)
             {
-                // Read blocks until at least one byte arrives or the port times out, so exit is
-                // only noticed after data or a timeout.
-                int len = m_serialport.Read(buffer, 0, 40960);
+                // Only what has arrived is read, so exit is noticed on a quiet line too.
+                int len = m_serialport.BytesToRead > 0 ? m_serialport.Read(buffer, 0, 40960) : 0;
                 m_receivecount += len;
                 string hexstr = null;
                 if(m_16receive)
@@ -270,8 +268,8 @@ namespace cynovia
                 {
                     hexstr = System.Text.Encoding.ASCII.GetString(buffer, 0, len);
                 }
-                if (controlpanelevent != null) controlpanelevent("receivecount", m_receivecount);
-                if (controlpanelevent != null) controlpanelevent("receivedata", hexstr);
+                if (len > 0 && controlpanelevent != null) controlpanelevent("receivecount", m_receivecount);
+                if (len > 0 && controlpanelevent != null) controlpanelevent("receivedata", hexstr);
 
                 // Limits updates to about one per second; bytes arriving in between are read
                 // together on the next pass, up to the 40960-byte buffer.
