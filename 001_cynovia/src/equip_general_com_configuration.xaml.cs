@@ -43,8 +43,10 @@ namespace cynovia
                     }
                 }
             }
-            catch
+            catch (System.Exception ex)
             {
+                textBlockmessage.Text = ex.Message;
+                return;
             }
             this.DialogResult = true;
         }

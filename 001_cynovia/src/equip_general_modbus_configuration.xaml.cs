@@ -165,9 +165,7 @@ namespace cynovia
                     jo.WriteTo(jw);
                 }
             }
-            catch { }
-            // The dialog closes with true once validation passes, and this happens even when the
-            // write above throws.
+            catch (Exception ex) { textBlockmessage.Text = ex.Message; return; }
             DialogResult = true;
         }
 

@@ -165,8 +165,10 @@ namespace cynovia
                     obj.WriteTo(writer);
                 }
             }
-            catch
+            catch (System.Exception ex)
             {
+                textBlockmessage.Text = ex.Message;
+                return;
             }
             DialogResult = true;
             #endregion

@@ -37,8 +37,7 @@ namespace cynovia
                     configurationobject.WriteTo(writer);
                 }
             }
-            catch { }
-      
+            catch (System.Exception ex) { textBlockmessage.Text = ex.Message; return; }
             DialogResult = true;
         }
 

@@ -94,12 +94,12 @@ namespace cynovia
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                textBlockmessage.Text = ex.Message;
+                return;
             }
 
-            // Reached even when writing the file failed, because the catch above swallows the
-            // error.
             this.DialogResult = true;
         }
 

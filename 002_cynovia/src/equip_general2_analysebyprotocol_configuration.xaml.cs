@@ -110,8 +110,7 @@ namespace cynovia
                         cddef.WriteTo(writer);
                     }
                 }
-                catch { }
-
+                catch (Exception ex) { textBlockmessage.Text = ex.Message; return; }
                 DialogResult = true;
             }
         }

@@ -91,11 +91,12 @@ namespace cynovia
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                textBlockmessage.Text = ex.Message;
+                return;
             }
 
-            // The dialog reports success even if the file could not be written.
             this.DialogResult = true;
         }
 

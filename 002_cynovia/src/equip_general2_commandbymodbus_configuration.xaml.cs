@@ -80,11 +80,13 @@ namespace cynovia
                     jo1.WriteTo(writer);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                textBlockmessage.Text = ex.Message;
+                return;
             }
 
-            // DialogResult is set only after the save attempt, which closes the window.
+            // DialogResult is set only after the file is saved, which closes the window.
             this.DialogResult = true;
         }
 

@@ -222,9 +222,10 @@ namespace cynovia
                     }
                 }
             }
-            catch(Exception ee)
+            catch (Exception ee)
             {
-
+                textBlockmessage.Text = ee.Message;
+                return;
             }
             this.DialogResult = true;
         }

@@ -77,10 +77,11 @@ namespace cynovia
                     configurationobject.WriteTo(writer3);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                textBlockmessage.Text = ex.Message;
+                return;
             }
-
             this.DialogResult = true;
         }
 

@@ -54,8 +54,10 @@ namespace cynovia
                     o.WriteTo(writer);
                 }
             }
-            catch
+            catch (System.Exception ex)
             {
+                textBlockmessage.Text = ex.Message;
+                return;
             }
             DialogResult = true;
         }

@@ -82,11 +82,11 @@ namespace cynovia
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    textBlockmessage.Text = ex.Message;
+                    return;
                 }
-                // The dialog closes with true even if saving failed, because the catch above hides
-                // the error.
                 DialogResult = true;
             }
         }

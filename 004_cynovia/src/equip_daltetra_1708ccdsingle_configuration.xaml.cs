@@ -146,8 +146,10 @@ namespace cynovia
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                textBlockmessage.Text = ex.Message;
+                return;
             }
             DialogResult = true;
         }

@@ -95,10 +95,11 @@ namespace cynovia
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    textBlockmessage.Text = ex.Message;
+                    return;
                 }
-                // Reached whether or not the file write succeeded.
                 DialogResult = true;
             }
         }

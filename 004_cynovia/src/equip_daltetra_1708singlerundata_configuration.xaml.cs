@@ -120,10 +120,10 @@ namespace cynovia
                         }
                     }
                 }
-                catch { }
+                catch (Exception ex) { textBlockmessage.Text = ex.Message; return; }
 
-                // Setting DialogResult closes a dialog opened with ShowDialog. This runs even when
-                // the write above failed, because that failure is caught without a message.
+                // Setting DialogResult closes a dialog opened with ShowDialog. A failed write shows
+                // its reason and keeps the dialog open instead.
                 this.DialogResult = true;
             }
         }

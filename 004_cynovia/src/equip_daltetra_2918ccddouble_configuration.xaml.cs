@@ -85,11 +85,12 @@ namespace cynovia
                     config.WriteTo(jw);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                textBlockmessage.Text = ex.Message;
+                return;
             }
-            // Reached even when the write failed; the running device picks up new settings on its
-            // next communication open.
+            // The running device picks up new settings on its next communication open.
             this.DialogResult = true;
         }
 

@@ -123,11 +123,11 @@ namespace cynovia
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    textBlockmessage.Text = ex.Message;
+                    return;
                 }
-
                 this.DialogResult = true;
             }
         }

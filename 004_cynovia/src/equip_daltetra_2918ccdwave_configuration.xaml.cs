@@ -65,11 +65,11 @@ namespace cynovia
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    textBlockmessage.Text = ex.Message;
+                    return;
                 }
-                // Set even when the write above threw, so a true result does not prove the file
-                // was saved.
                 DialogResult = true;
             }
         }

@@ -121,8 +121,10 @@ namespace cynovia
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    textBlockmessage.Text = ex.Message;
+                    return;
                 }
                 this.DialogResult = new Boolean?(true);
             }

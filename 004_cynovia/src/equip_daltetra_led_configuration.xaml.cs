@@ -89,8 +89,7 @@ namespace cynovia
                         jo.WriteTo(jtw);
                     }
                 }
-                catch { }
-
+                catch (Exception ex) { textBlockmessage.Text = ex.Message; return; }
                 DialogResult = true;
             }
         }

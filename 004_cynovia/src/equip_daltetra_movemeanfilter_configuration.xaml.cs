@@ -59,11 +59,11 @@ namespace cynovia
                     pathname.WriteTo(writer);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                textBlockmessage.Text = ex.Message;
+                return;
             }
-            // Closes with success even if the write failed, because write errors are swallowed
-            // above.
             this.DialogResult = true;
         }
         private void buttoncancel_Click(object sender, RoutedEventArgs e)

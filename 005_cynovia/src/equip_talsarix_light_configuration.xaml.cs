@@ -48,8 +48,10 @@ namespace cynovia
                         o.WriteTo(writer);
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    textBlockmessage.Text = ex.Message;
+                    return;
                 }
 
                 // Setting DialogResult closes the window, which only works when it was shown with

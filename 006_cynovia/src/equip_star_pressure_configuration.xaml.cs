@@ -105,12 +105,12 @@ namespace cynovia
                     jo.WriteTo(writer);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                textBlockmessage.Text = ex.Message;
+                return;
             }
 
-            // The dialog closes as accepted even if writing the file failed, because the write
-            // exception is swallowed.
             DialogResult = true;
         }
 
