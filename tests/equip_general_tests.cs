@@ -29,6 +29,22 @@ namespace cynovia
         }
 
         [Fact]
+        public void tcp_reopen_closes_the_old_link_and_a_closed_peer_reads_closed()
+        {
+            tcppeer peer = tcppeer.echo();
+            hosted tcp = new hosted(new equip_general_tcp(), "tcpreopen");
+            tcp.equip.action("设置IP", "127.0.0.1");
+            tcp.equip.action("设置端口", peer.port.ToString());
+            tcp.equip.action("打开", "");
+            tcp.equip.action("关闭", "");
+            tcp.equip.action("打开", "");
+            Assert.True(wait.until(() => peer.disconnects == 1));
+            peer.Dispose();
+            Assert.True(wait.until(() => tcp.equip.state() == "关闭"));
+            Assert.Contains(tcp.panel, p => p.Item1 == "statue" && (bool)p.Item2 == false);
+        }
+
+        [Fact]
         public void com_sends_hex_with_crc_and_shows_text_from_the_peer()
         {
             using (serialpair pair = new serialpair())
@@ -102,6 +118,22 @@ namespace cynovia
             }
         }
 
+        [Fact]
+        public void modbus_closes_on_a_silent_slave_reopens_on_a_new_link_and_reads_closed_when_dropped()
+        {
+            tcppeer peer = new tcppeer();
+            hosted modbus = new hosted(new equip_general_modbus(), "modbussilent",
+                new[] { "communication", "tcp", "ip", "127.0.0.1", "port", peer.port.ToString() }.Concat(modbusoutputs).ToArray());
+            modbus.equip.action("打开", "");
+            Assert.True(wait.until(() => peer.receivedbytes().Length > 0));
+            modbus.equip.action("关闭", "");
+            Assert.True(modbus.logged("退出循环接收线程"));
+            modbus.equip.action("打开", "");
+            Assert.True(wait.until(() => peer.disconnects == 1));
+            peer.Dispose();
+            Assert.True(wait.until(() => modbus.equip.state() == "关闭"));
+        }
+
         static readonly string[] protocoloutputs = { "interval", "100", "head", "AA55", "dataindex", "2", "outputnum", "5",
             "outputname1", "a", "outputdatanum1", "2", "outputcategory1", "add",
             "outputname2", "f", "outputdatanum2", "4", "outputcategory2", "float",
@@ -142,6 +174,29 @@ namespace cynovia
                 protocol.equip.action("关闭", "");
                 Assert.True(protocol.logged("退出循环接收线程"));
                 Assert.Empty(protocol.data);
+            }
+        }
+
+        [Fact]
+        public void protocol_closes_on_a_quiet_line_reopens_on_a_new_link_and_reads_closed_when_its_thread_fails()
+        {
+            using (tcppeer peer = new tcppeer())
+            {
+                hosted protocol = new hosted(new equip_general_protocol(), "protocolquiet",
+                    new[] { "communication", "tcp", "ip", "127.0.0.1", "port", peer.port.ToString() }.Concat(protocoloutputs).ToArray());
+                protocol.equip.action("打开", "");
+                protocol.equip.action("关闭", "");
+                Assert.True(protocol.logged("退出循环接收线程"));
+                protocol.equip.action("打开", "");
+                Assert.True(wait.until(() => peer.disconnects == 1));
+                protocol.equip.action("关闭", "");
+
+                hosted failing = new hosted(new equip_general_protocol(), "protocolfailing",
+                    new[] { "communication", "tcp", "ip", "127.0.0.1", "port", peer.port.ToString(), "interval", "100", "head", "", "dataindex", "0", "outputnum", "1",
+                        "outputname1", "a", "outputdatanum1", "two", "outputcategory1", "add" });
+                failing.equip.action("打开", "");
+                Assert.True(failing.logged("退出循环接收线程"));
+                Assert.Equal("关闭", failing.equip.state());
             }
         }
     }

@@ -237,7 +237,9 @@ namespace cynovia
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            // Closes the port whenever the window closes, even if it was never opened.
+            // Closes the port whenever the window closes, even if it was never opened, and stops
+            // auto-send with it.
+            m_timerautosend.Stop();
             m_equip.action("关闭串口", null);
         }
 
@@ -263,6 +265,7 @@ namespace cynovia
                     try
                     {
                         interval = int.Parse(textboxinterval.Text.Trim());
+                        if (interval < 0) interval = 1000;
                     }
                     catch
                     {

@@ -105,6 +105,9 @@ namespace cynovia
                         logevent(m_equipname + "无法再次打开,因为已经打开");
                     return false;
                 }
+                // A worker still leaving after a close ends first, so it closes its own connection
+                // and not the new one.
+                if (m_thread != null) m_thread.Join();
                 try
                 {
                     JObject root = null;
@@ -229,6 +232,7 @@ namespace cynovia
             {
                
                 
+                try
                 {
 
                     int bufflen = 0;
@@ -236,16 +240,17 @@ namespace cynovia
                     if (m_communication == "tcp")
                     {
                         modbus.modbusviatcp_readmultiregister(m_socket, (byte)m_equipnumber, (short)m_registeraddress, (short)m_registernum);
-                        // Fixed wait so the reply can arrive before the single read. A reply split
-                        // across reads fails the length check below and is dropped.
+                        // Fixed wait so the reply can arrive before the single read of what has
+                        // arrived. A reply split across reads, or none, fails the length check
+                        // below and is dropped.
                         System.Threading.Thread.Sleep(100);
-                        bufflen = m_socket.Receive(buffpiece, 0, 1024, SocketFlags.None);
+                        bufflen = m_socket.Available > 0 ? m_socket.Receive(buffpiece, 0, 1024, SocketFlags.None) : 0;
                     }
                     else
                     {
                         modbus.modbusviacom_readmultiregister(m_serialport, (byte)m_equipnumber, (short)m_registeraddress, (short)m_registernum);
                         System.Threading.Thread.Sleep(100);
-                        bufflen = m_serialport.Read(buffpiece, 0, 1024);
+                        bufflen = m_serialport.BytesToRead > 0 ? m_serialport.Read(buffpiece, 0, 1024) : 0;
                     }
 
                        
@@ -330,6 +335,15 @@ namespace cynovia
                         }
                     }
                 }
+                catch (Exception ex)
+                {
+                    // A dropped link or failed port ends the loop; the device reports closed.
+                    if (logevent != null)
+                        logevent(ex.Message.ToString());
+                    m_exit = true;
+                    if (stateevent != null)
+                        stateevent(m_equipname, state());
+                }
 
 
             }
@@ -340,8 +354,7 @@ namespace cynovia
         
 
 
-            // Cleanup runs only on this thread after the loop exits. An exception inside the loop
-            // ends the thread without reaching this point.
+            // Cleanup runs only on this thread after the loop exits, after a close or a failure.
             if (m_communication == "tcp")
             {
                 if (m_socket != null)

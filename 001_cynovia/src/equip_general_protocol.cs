@@ -93,6 +93,9 @@ namespace cynovia
                     if (logevent != null) logevent(m_equipname + "无法再次打开,因为已经打开");
                     return false;
                 }
+                // A receive thread still leaving after a close ends first, so it closes its own
+                // connection and not the new one.
+                if (m_thread != null) m_thread.Join();
                 try
                 {
                     JObject configurationobject = null;
@@ -156,7 +159,7 @@ namespace cynovia
                     return false;
                 }
                 // This only flags the thread. The socket or port is closed by datareceive once its
-                // current read or sleep returns.
+                // current sleep returns.
                 m_exit = true;
                 if (stateevent != null) stateevent(m_equipname, state());
                 if (logevent != null) logevent(m_equipname + "关闭");
@@ -193,11 +196,12 @@ namespace cynovia
                     int recvbytes = 0;
                     if(m_communication=="tcp")
                     {
-                         recvbytes = m_socket.Receive(data, 0, 1024, SocketFlags.None);
+                         // Only what has arrived is read, so a close is seen on a quiet line too.
+                         recvbytes = m_socket.Available > 0 ? m_socket.Receive(data, 0, 1024, SocketFlags.None) : 0;
                     }
                     else
                     {
-                         recvbytes =  m_serialport.Read(data,0, 1024);
+                         recvbytes = m_serialport.BytesToRead > 0 ? m_serialport.Read(data,0, 1024) : 0;
                     }
                     
                     
@@ -304,6 +308,9 @@ namespace cynovia
             catch (Exception ee)
             {
                 if (logevent != null) logevent(ee.Message.ToString());
+                // A failed thread leaves the device closed, so it can be opened again.
+                m_exit = true;
+                if (stateevent != null) stateevent(m_equipname, state());
             }
             // Runs after a normal exit or after an exception, so the connection is released either
             // way.

@@ -104,6 +104,9 @@ namespace cynovia
                     if (logevent != null) logevent(m_equipname + "无法再次打开,因为已经打开");
                     return false;
                 }
+                // A receive thread still leaving after a close ends first, so it closes its own
+                // socket and not the new one.
+                if (m_thread != null) m_thread.Join();
                 try
                 {
                     // A new socket is created on every open. If the connection fails, the catch
@@ -245,7 +248,12 @@ namespace cynovia
                 // next pass.
                 if (m_socket.Poll(5, SelectMode.SelectRead))
                 {
-                    int recvlength = m_socket.Receive(data, 0, 1024 * 40, SocketFlags.None);
+                    int recvlength = 0;
+                    // A reset reads as nothing, like a close by the peer: readable with nothing to
+                    // read ends the loop.
+                    try { recvlength = m_socket.Receive(data, 0, 1024 * 40, SocketFlags.None); }
+                    catch (SocketException) { }
+                    if (recvlength == 0) break;
                     m_receivecount += recvlength;
                     String recvdata = null;
                     if (m_16receive)
@@ -264,6 +272,14 @@ namespace cynovia
                     if (controlpanelevent != null) controlpanelevent("receivedata", recvdata);
                 }
                 Thread.Sleep(1000);
+            }
+            // Left without a close: the peer closed or reset the link, so the device reports closed.
+            if (!m_exit)
+            {
+                m_exit = true;
+                m_isopen = false;
+                if (stateevent != null) stateevent(m_equipname, state());
+                if (controlpanelevent != null) controlpanelevent("statue", m_isopen);
             }
             if (m_socket != null)
             {

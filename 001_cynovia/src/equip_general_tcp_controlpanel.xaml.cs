@@ -201,7 +201,8 @@ namespace cynovia
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // Closing the window always asks the device to close. If it is already closed, that
-            // action is refused and logged.
+            // action is refused and logged. Auto-send stops with the window.
+            m_timerautosend.Stop();
             m_equip.action("关闭", null);
         }
 
@@ -227,6 +228,7 @@ namespace cynovia
                     try
                     {
                         interval = int.Parse(textboxinterval.Text.Trim());
+                        if (interval < 0) interval = 1000;
                     }
                     catch { }
                     m_timerautosend.Interval = TimeSpan.FromMilliseconds(interval);
