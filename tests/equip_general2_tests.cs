@@ -71,14 +71,39 @@ namespace cynovia
                 command.link("写单个", transport, "写入");
                 command.link("写多个", transport, "写入");
                 transport.equip.action("打开", "");
-                command.equip.input("写单个", 4, 300.0);
-                command.equip.input("写多个", 7, new double[] { 70000, 5 });
                 ushort[] registers = slave.registers(1);
+                registers[0x10] = 7;
+                command.equip.input("写单个", 5, "abc");
+                command.equip.input("写多个", 7, new double[] { 70000, 5 });
                 Assert.True(wait.until(() => registers[0x23] == 5));
-                Assert.Equal(300, registers[0x10]);
+                Assert.Equal(7, registers[0x10]);
+                command.equip.input("写单个", 4, 300.0);
+                Assert.True(wait.until(() => registers[0x10] == 300));
                 Assert.Equal(new ushort[] { 0x0001, 0x1170, 0, 5 }, registers.Skip(0x20).Take(4).ToArray());
                 transport.equip.release();
             }
+        }
+
+        [Fact]
+        public void tcpclient_reopen_closes_the_old_link_and_a_closed_peer_reads_closed()
+        {
+            tcppeer peer = new tcppeer();
+            hosted transport = new hosted(new equip_general2_tcpclient(), "tcpclientreopen", "ip", "127.0.0.1", "port", peer.port.ToString(), "interval", "50");
+            transport.equip.action("打开", "");
+            transport.equip.action("关闭", "");
+            transport.equip.action("打开", "");
+            Assert.True(wait.until(() => peer.disconnects == 1));
+            peer.Dispose();
+            Assert.True(wait.until(() => transport.equip.state() == "关闭"));
+            Assert.True(transport.logged("退出接收数据线程"));
+        }
+
+        [Fact]
+        public void modbus_decoder_reads_zero_registers_as_a_zero_float()
+        {
+            hosted analyse = new hosted(new equip_general2_analysebymodbus(), "analysezero", decoder);
+            analyse.equip.input("源数据", 6, new byte[] { 0x01, 0x03, 0x0A, 0x01, 0x2C, 0, 0, 0, 0, 0, 1, 0, 2, 0, 0 });
+            Assert.Equal(0.0, analyse.value("b"));
         }
 
         [Fact]

@@ -289,7 +289,8 @@ namespace cynovia
                                         // exponent bits (z) and the top 7 mantissa bits (x); p2
                                         // holds the low 16 mantissa bits. For example, 0x3F80
                                         // 0x0000 gives sign 0, z 127, t 0, so the result is 1.0.
-                                        // Zero and denormals are not special-cased.
+                                        // Exponent 0 holds zero and the denormals, which take
+                                        // 2^-126 and no leading 1.
                                         int p1 = ((buffpiece[pos] << 8) + buffpiece[pos + 1]);
                                         int p2 = ((buffpiece[pos + 2] << 8) + buffpiece[pos + 3]);
                                         int sign = p1 / 32768;
@@ -299,7 +300,7 @@ namespace cynovia
 
                                         float t = (float)(x * Math.Pow(2, 16) + p2) / (float)(Math.Pow(2, 23));
 
-                                        result = (float)Math.Pow(-1, sign) * (float)Math.Pow(2, z - 127) * (t + 1);
+                                        result = (float)Math.Pow(-1, sign) * (float)Math.Pow(2, z == 0 ? -126 : z - 127) * (t + (z == 0 ? 0 : 1));
 
                                         if (dataevent != null)
                                             dataevent(m_equipname, m_outputs[i].outputname, (int)definedelegate.datacategory.datadouble, result);

@@ -56,9 +56,8 @@ namespace cynovia
         {
             try
             {
-                readconfigurationfromlocalfile();
-
-                if (logevent != null)
+                // Success is logged only when the file was read; a failed read logs its own error.
+                if (readconfigurationfromlocalfile() && logevent != null)
                     logevent(m_equipname + "更新配置成功");
             }
             catch (Exception ex)
@@ -69,7 +68,7 @@ namespace cynovia
         }
 
         //读取配置文件
-        private void readconfigurationfromlocalfile()
+        private bool readconfigurationfromlocalfile()
         {
             try
             {
@@ -111,7 +110,9 @@ namespace cynovia
             {
                 if (logevent != null)
                     logevent(ex.Message.ToString());
+                return false;
             }
+            return true;
         }
 
         //执行动作
@@ -198,13 +199,14 @@ namespace cynovia
 
                             // s11 is the sign bit, s111 the exponent and s222 the top 7 fraction
                             // bits. For example, 0x3F80 0x0000 gives sign 0, exponent 127 and
-                            // fraction 0, which is 1.0.
+                            // fraction 0, which is 1.0. Exponent 0 holds zero and the denormals, which
+                            // take 2^-126 and no leading 1.
                             int s11 = s1 / 32768;
                             int s22 = s1 % 32768;
                             int s111 = s22 / 128;
                             int s222 = s22 % 128;
                             float s1111 = (s222 * 65536 + s2) / 8388608f;
-                            double num = (float)Math.Pow(-1, s11) * (float)Math.Pow(2, (s111 - 127)) * (s1111 + 1);
+                            double num = (float)Math.Pow(-1, s11) * (float)Math.Pow(2, (s111 == 0 ? -126 : s111 - 127)) * (s1111 + (s111 == 0 ? 0 : 1));
 
                             if (dataevent != null)
                             {

@@ -47,8 +47,8 @@ namespace cynovia
         {
             try
             {
-                readconfigurationfromlocalfile();
-                if (logevent != null)
+                // Success is logged only when the file was read; a failed read logs its own error.
+                if (readconfigurationfromlocalfile() && logevent != null)
                     logevent(m_equipname + "更新配置成功");
             }
             catch (Exception ex)
@@ -61,7 +61,7 @@ namespace cynovia
         /// Any missing key or bad number aborts the rest of the read and is only logged, so a
         /// partial failure can leave the header set but the output list from the previous load.
         /// </summary>
-        private void readconfigurationfromlocalfile()//从本地文件读取配置
+        private bool readconfigurationfromlocalfile()//从本地文件读取配置
         {
             try
             {
@@ -92,8 +92,10 @@ namespace cynovia
             {
                 if (logevent != null)
                     logevent(ex.Message.ToString());
+                return false;
             }
 
+            return true;
         }
         public bool action(string actionname, string actionparameter)
         {

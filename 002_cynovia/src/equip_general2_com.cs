@@ -100,6 +100,9 @@ namespace cynovia
                     if (m_logevent != null) m_logevent(m_equipname + "无法再次打开串口,因为已经打开");
                     return false;
                 }
+                // A receive thread still leaving after a close ends first, so it closes its own
+                // port and not the new one.
+                if (m_thread != null) m_thread.Join();
                 try
                 {
                     JObject root = null;

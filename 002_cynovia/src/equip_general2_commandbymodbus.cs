@@ -91,8 +91,7 @@ namespace cynovia
         {
             try
             {
-                readconfigurationfromlocalfile();   //更新配置
-                if (m_logevent != null) m_logevent(m_equipname + "更新配置成功");
+                if (readconfigurationfromlocalfile() && m_logevent != null) m_logevent(m_equipname + "更新配置成功");   //更新配置
             }
             catch (Exception ex)
             {
@@ -101,7 +100,7 @@ namespace cynovia
         }//从系统配置界面返回时，弹出一个设置界面，设置完成后可以设置1、请求重新启动；2、更新配置
         private ObservableCollection<equip_general2_commandbymodbus_configuration.actionin> m_actions = new ObservableCollection<equip_general2_commandbymodbus_configuration.actionin>();
         private ObservableCollection<equip_general2_commandbymodbus_configuration.inputin> m_inputs = new ObservableCollection<equip_general2_commandbymodbus_configuration.inputin>();
-        private void readconfigurationfromlocalfile()
+        private bool readconfigurationfromlocalfile()
         {
             try
             {
@@ -153,7 +152,9 @@ namespace cynovia
             catch (Exception ex)
             {
                 if (m_logevent != null) m_logevent(ex.Message.ToString());
+                return false;
             }
+            return true;
         }//实际读配置的函数
 
         public bool action(string actionname, string actionparameter)
@@ -277,13 +278,13 @@ namespace cynovia
         {
             //将数据转换为double
             double[] data = new double[1];
-            // Every accepted type is converted to a double array before encoding. If a string does
-            // not parse, the value stays as the default single 0.
+            // Every accepted type is converted to a double array before encoding. A string that does
+            // not parse is logged and nothing is written.
             if (category == (int)data_type.single_boolean) data = new double[] { (bool)value == true ? 1 : 0 };
             else if (category == (int)data_type.single_int) data = new double[] { (int)value };
             else if (category == (int)data_type.single_float) data = new double[] { (float)value };
             else if (category == (int)data_type.single_double) data = new double[] { (double)value };
-            else if (category == (int)data_type.single_string) { try { data = new double[] { double.Parse(value.ToString()) }; } catch { } }
+            else if (category == (int)data_type.single_string) { try { data = new double[] { double.Parse(value.ToString()) }; } catch (Exception ex) { if (m_logevent != null) m_logevent(ex.Message.ToString()); return; } }
             else if (category == (int)data_type.single_bytes) { byte[] values = (byte[])value; data = new double[values.Length]; for (int i = 0; i < data.Length; ++i) data[i] = values[i]; }   //写入byte[]按照系统格式来
             // This is a separate if rather than an else-if. It only matters when category matches
             // single_doublestring.

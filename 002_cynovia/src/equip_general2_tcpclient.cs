@@ -72,6 +72,9 @@ namespace cynovia
                         logevent(m_equipname + "无法再次打开串口,因为已经打开");
                     return false;
                 }
+                // A receive thread still leaving after a close ends first, so it closes its own
+                // socket and not the new one.
+                if (m_thread != null) m_thread.Join();
                 try
                 {
                     JObject jo = null;
@@ -153,9 +156,13 @@ namespace cynovia
                 lock (m_socket)
                 {
                     // Poll waits 5 microseconds; a readable socket that returns 0 bytes means the
-                    // peer closed.
+                    // peer closed, and a reset reads the same; either ends the loop.
                     if (m_socket.Poll(5, SelectMode.SelectRead))
-                        received = m_socket.Receive(buffer, 0, 40960, SocketFlags.None);
+                    {
+                        try { received = m_socket.Receive(buffer, 0, 40960, SocketFlags.None); }
+                        catch (SocketException) { }
+                        if (received == 0) break;
+                    }
                 }
                 // An empty array is still published when nothing arrived; consumers such as the
                 // parser discard zero-length frames.
@@ -166,6 +173,14 @@ namespace cynovia
                 // Reads at most once per interval, so bytes arriving faster collect in the socket
                 // buffer up to 40960 per read.
                 Thread.Sleep(m_interval);
+            }
+            // Left without a close: the peer closed or reset the link, so the device reports closed.
+            if (!m_exit)
+            {
+                m_exit = true;
+                m_isopen = false;
+                if (stateevent != null)
+                    stateevent(m_equipname, state());
             }
             if (m_socket != null)
             {
