@@ -125,8 +125,8 @@ namespace cynovia
         public void updateconfiguration()
         {
             // Reopens only when the port is already open; otherwise the new file takes effect on
-            // the next 通讯打开. If reading or opening fails, the port stays null and state() reports
-            // closed, but the timer keeps running and no state event is raised.
+            // the next 通讯打开. If reading or opening fails, the device is left closed as 通讯关闭
+            // leaves it: no port, no timer, and a state event.
             if (m_serialport != null)
             {
                 m_serialport.Close();
@@ -153,6 +153,16 @@ namespace cynovia
                 }
                 catch (Exception e1)
                 {
+                    m_serialport = null;
+                    if (m_timer != null)
+                    {
+                        m_timer.Tick -= m_timer_Tick;
+                        m_timer.Stop();
+                        m_timer = null;
+                    }
+                    if (stateevent != null)
+                        stateevent(m_equipname, state());
+
                     //log
                     if (logevent != null)
                         logevent(e1.Message.ToString());
