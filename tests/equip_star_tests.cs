@@ -35,6 +35,28 @@ namespace cynovia
         }
 
         [Fact]
+        public void temperature_closes_after_the_peer_dropped_and_reopens_on_a_new_link()
+        {
+            modbusslave slave = new modbusslave();
+            slave.registers(1)[0] = 0x0258;
+            tcppeer dropped = new tcppeer(slave.handle);
+            hosted temperature = new hosted(new equip_star_temperature(), "temperaturedropped", twosensors(dropped));
+            temperature.equip.action("通讯打开", "");
+            Assert.Equal(10.0, temperature.value("温度1"));
+            dropped.Dispose();
+            Thread.Sleep(1500);
+            temperature.equip.action("通讯关闭", "");
+            using (tcppeer peer = new tcppeer(slave.handle))
+            {
+                new hosted(temperature.equip, "temperaturedropped", twosensors(peer));
+                temperature.equip.action("通讯打开", "");
+                Assert.True(wait.until(() => peer.receivedbytes().Length > 0));
+                temperature.equip.action("通讯关闭", "");
+                Assert.True(wait.until(() => peer.disconnects == 1));
+            }
+        }
+
+        [Fact]
         public void pressure_publishes_the_register_values()
         {
             modbusslave slave = new modbusslave();

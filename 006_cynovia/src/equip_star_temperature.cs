@@ -75,7 +75,9 @@ namespace cynovia
                         logevent(m_equipname + "无法打开通讯,因为已经打开");
                     return false;
                 }
-                
+                // A thread still leaving after a close ends first, so it closes its own socket and
+                // not the new one, and never polls the new sensor list.
+                if (m_threadreceive != null) m_threadreceive.Join();
                 try
                 {
                     JObject configurationobject = null;
@@ -203,7 +205,9 @@ namespace cynovia
                 // dropped connection keeps failing without closing the driver.
                 Thread.Sleep(1000);
             }
-            m_tcpclient.Shutdown(SocketShutdown.Both);
+            // Shutdown fails on a link the peer has already dropped; the socket is closed anyway.
+            try { m_tcpclient.Shutdown(SocketShutdown.Both); }
+            catch (SocketException) { }
             m_tcpclient.Close();
             m_tcpclient = null;
         }
