@@ -148,8 +148,14 @@ namespace cynovia
                 o = (JObject)JToken.ReadFrom(reader);
             }
 
-            // JObject.Add throws if a plan with this name already exists. At that point the list
-            // box already shows the new entry.
+            // A name that already exists is refused, and the new list entry goes again.
+            if (o[textboxplanname.Text.Trim()] != null)
+            {
+                listBoxplans.Items.Remove(wds);
+                messforyou win1 = new messforyou("该执行方案名称已经存在");
+                win1.Show();
+                return;
+            }
             o.Add(textboxplanname.Text.Trim(), new JObject());
 
             //保存配置文件
@@ -602,14 +608,17 @@ namespace cynovia
             // The jump action always has a parameter, so the button is enabled without asking a
             // device.
             if (comboBoxaction.SelectedItem.ToString() == "跳转")
+            {
+                m_actionparameter = "";
                 buttonactionparameter.IsEnabled = true;
+            }
             else
             {
                 // Without a resolved device, the button state and the parameter are left as they
                 // were.
                 if (m_currentequipinstance == null) return;
                 // The stored parameter is cleared when the action changes, so a parameter set for
-                // another action is not carried over. The jump branch does not clear it.
+                // another action is not carried over.
                 m_actionparameter = "";
                 //动作是否有参数
                 bool exist = m_currentequipinstance.actionhasparameter(comboBoxaction.SelectedItem.ToString());
