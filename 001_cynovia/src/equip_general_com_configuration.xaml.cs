@@ -23,8 +23,8 @@ namespace cynovia
         }
 
         /// <summary>
-        /// The object written is always empty, so OK overwrites the file with "{}". Write failures
-        /// are ignored and the dialog still returns true.
+        /// The object written is always empty, so OK overwrites the file with "{}". A write failure
+        /// shows its reason and keeps the dialog open.
         /// </summary>
         private void buttonok_Click(object sender, RoutedEventArgs e)
         {

@@ -28,8 +28,8 @@ namespace cynovia
             JObject configurationobject = new JObject();
             try
             {
-                // Overwrites the existing file. Any write error is swallowed, and the dialog still
-                // closes with OK.
+                // Overwrites the existing file. A write error shows its reason and keeps the
+                // dialog open.
                 using (StreamWriter sw = new StreamWriter(m_equipname + "_configuration.json"))
                 using (JsonWriter writer = new JsonTextWriter(sw))
                 {

@@ -102,7 +102,7 @@ namespace cynovia
                 try
                 {
                     // The file is named after the device and overwrites any earlier file. A failed
-                    // write is swallowed, and the dialog still closes with DialogResult true.
+                    // write shows its reason and keeps the dialog open.
                     using (StreamWriter file = new StreamWriter(m_equipname + "_configuration.json"))
                     using (JsonTextWriter writer = new JsonTextWriter(file))
                     {

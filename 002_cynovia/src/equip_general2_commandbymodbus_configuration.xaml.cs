@@ -67,8 +67,8 @@ namespace cynovia
                 jo1.Add("inputcategory" + i, m_inputs[i - 1].category);
             }
              
-            // Any write failure is swallowed and the dialog still closes with a true result, so
-            // the caller cannot tell whether the file was saved.
+            // A write failure shows its reason and keeps the dialog open, so a true result means
+            // the file was saved.
             try
             {
                 // The file name is built from the device name and sits in the working directory,

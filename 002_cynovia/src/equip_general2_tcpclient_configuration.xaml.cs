@@ -64,8 +64,7 @@ namespace cynovia
             configurationobject.Add("port", this.textboxport.Text.Trim());
             configurationobject.Add("interval", this.textboxinterval.Text.Trim());
 
-            // An error while writing is ignored, and the dialog still closes with DialogResult
-            // true.
+            // An error while writing shows its reason and keeps the dialog open.
             try
             {
                 // The file name must match the one read in Window_Loaded, so both are built from

@@ -127,6 +127,9 @@ namespace cynovia
             OpenFileDialog openFileDialog = new OpenFileDialog();
             // Starts browsing in the program folder, not the current directory, which may differ.
             openFileDialog.InitialDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            // The working directory stays where it was, so the settings file is written and read
+            // there and not beside the chosen table.
+            openFileDialog.RestoreDirectory = true;
             if (openFileDialog.ShowDialog()==true)
             {
                 textBlockfront.Text = openFileDialog.FileName;
@@ -137,6 +140,7 @@ namespace cynovia
         {
             OpenFileDialog openFileDialog = new OpenFileDialog();
             openFileDialog.InitialDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            openFileDialog.RestoreDirectory = true;
             // Cancelling the picker keeps the previously chosen path.
             if (openFileDialog.ShowDialog() == true)
             {

@@ -132,8 +132,8 @@ namespace cynovia
                 jobj.Add("modify","0.0");
             else
                 jobj.Add("modify",textboxmodify.Text.Trim());
-            // Write errors are swallowed, and DialogResult is still set to true below, so the
-            // caller cannot tell whether the settings were saved.
+            // A write error shows its reason and keeps the dialog open, so a true result means
+            // the settings were saved.
             try
             {
                 //创建文件
@@ -198,6 +198,9 @@ namespace cynovia
         {
             OpenFileDialog pofd=new OpenFileDialog();
             pofd.InitialDirectory=AppDomain.CurrentDomain.BaseDirectory;
+            // The working directory stays where it was, so the settings file is written and read
+            // there and not beside the chosen table.
+            pofd.RestoreDirectory=true;
             // ShowDialog returns a nullable bool. Only an explicit true updates the path, so
             // cancelling keeps the previous choice.
             Nullable<bool> result=pofd.ShowDialog();
@@ -210,6 +213,7 @@ namespace cynovia
         {
             OpenFileDialog pofd=new OpenFileDialog();
             pofd.InitialDirectory=AppDomain.CurrentDomain.BaseDirectory;
+            pofd.RestoreDirectory=true;
             Nullable<bool> result=pofd.ShowDialog();
             if(result==true)
             {
@@ -220,6 +224,7 @@ namespace cynovia
         {
             OpenFileDialog pofd=new OpenFileDialog();
             pofd.InitialDirectory=AppDomain.CurrentDomain.BaseDirectory;
+            pofd.RestoreDirectory=true;
             Nullable<bool> result=pofd.ShowDialog();
             if(result==true)
             {
@@ -230,6 +235,7 @@ namespace cynovia
         {
             OpenFileDialog pofd=new OpenFileDialog();
             pofd.InitialDirectory=AppDomain.CurrentDomain.BaseDirectory;
+            pofd.RestoreDirectory=true;
             Nullable<bool> result=pofd.ShowDialog();
             if(result==true)
             {

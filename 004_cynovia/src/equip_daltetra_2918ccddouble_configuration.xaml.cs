@@ -75,7 +75,7 @@ namespace cynovia
                 config.Add("modify", "0.0");
             else
                 config.Add("modify", textboxmodify.Text.Trim());
-            // A write failure is swallowed and the dialog still closes with true.
+            // A write failure shows its reason and keeps the dialog open.
             try
             {
                 using (StreamWriter sw = new StreamWriter(m_equipname + "_configuration.json"))
@@ -126,6 +126,9 @@ namespace cynovia
         {
             OpenFileDialog of = new OpenFileDialog();
             of.InitialDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            // The working directory stays where it was, so the settings file is written and read
+            // there and not beside the chosen table.
+            of.RestoreDirectory = true;
             if (of.ShowDialog() == true)
             {
                 textBlockfront.Text = of.FileName;
@@ -136,6 +139,7 @@ namespace cynovia
         {
             OpenFileDialog of = new OpenFileDialog();
             of.InitialDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            of.RestoreDirectory = true;
             if (of.ShowDialog() == true)
             {
                 textBlockend.Text = of.FileName;

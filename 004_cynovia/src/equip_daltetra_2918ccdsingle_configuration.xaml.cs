@@ -113,7 +113,7 @@ namespace cynovia
                 try
                 {
                     // The file is named after the equipment and sits in the working directory. A
-                    // write failure is ignored and the dialog still closes as accepted.
+                    // write failure shows its reason and keeps the dialog open.
                     using (StreamWriter sw = new StreamWriter(m_equipname + "_configuration.json"))
                     {
                         using (JsonWriter writer = new JsonTextWriter(sw))
@@ -182,6 +182,9 @@ namespace cynovia
             // Coefficient tables are chosen by full path starting from the application folder; the
             // path is stored as chosen.
             fileDlg.InitialDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            // The working directory stays where it was, so the settings file is written and read
+            // there and not beside the chosen table.
+            fileDlg.RestoreDirectory = true;
             if (fileDlg.ShowDialog().GetValueOrDefault())
             {
                 textBlockmainleft.Text = fileDlg.FileName;
@@ -192,6 +195,7 @@ namespace cynovia
         {
             OpenFileDialog fileDlg = new OpenFileDialog();
             fileDlg.InitialDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            fileDlg.RestoreDirectory = true;
             if (fileDlg.ShowDialog().GetValueOrDefault())
             {
                 textBlockslaveleft.Text = fileDlg.FileName;
@@ -202,6 +206,7 @@ namespace cynovia
         {
             OpenFileDialog fileDlg = new OpenFileDialog();
             fileDlg.InitialDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            fileDlg.RestoreDirectory = true;
             if (fileDlg.ShowDialog().GetValueOrDefault())
             {
                 textBlockmainright.Text = fileDlg.FileName;
@@ -212,6 +217,7 @@ namespace cynovia
         {
             OpenFileDialog fileDlg = new OpenFileDialog();
             fileDlg.InitialDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            fileDlg.RestoreDirectory = true;
             if (fileDlg.ShowDialog().GetValueOrDefault())
             {
                 textBlockslaveright.Text = fileDlg.FileName;

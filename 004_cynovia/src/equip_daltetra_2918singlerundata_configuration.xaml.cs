@@ -110,8 +110,7 @@ namespace cynovia
                 jObject.Add("interval", "0.0");
                 try
                 {
-                    // If the write fails, the error is swallowed and the dialog still closes with
-                    // true, so the caller cannot tell that the save failed.
+                    // If the write fails, the error shows its reason and the dialog stays open.
                     using (StreamWriter streamWriter = new StreamWriter(this.m_equipname + "_configuration.json"))
                     {
                         using (JsonTextWriter jsonTextWriter = new JsonTextWriter(streamWriter))

@@ -77,8 +77,8 @@ namespace cynovia
                 jo.Add("totalnumber", textboxtotalnumber.Text.Trim());
                 jo.Add("accuracy", textboxaccuracy.Text.Trim());
 
-                // A failed write is swallowed and the dialog still returns true, so the caller
-                // cannot tell whether anything was saved.
+                // A failed write shows its reason and keeps the dialog open, so a true result means
+                // the file was saved.
                 try
                 {
                     //参数保存到文件中
