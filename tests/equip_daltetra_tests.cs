@@ -13,25 +13,34 @@ namespace cynovia
         static readonly byte[] doubleframe2918 = { 0xFF, 0x03, 0x0A, 0x0A, 0x00, 0x00, 0x00, 0x00 };
 
         /// <summary>
-        /// 两帧一次推送：帧头后有整帧才算
+        /// 两帧一次推送：帧头后有整帧才算；没有读数不校准；单帧也读；重开换新连接；对方断开即关闭
         /// </summary>
         static void doubleccd(equip_interface equip, string name, byte[] frame)
         {
             File.WriteAllText("polynomial.txt", "0\n0.01\n0\n0\n0\n");
-            using (tcppeer peer = new tcppeer(null, frame.Concat(frame).ToArray()))
-            {
-                hosted ccd = new hosted(equip, name, "ip", "127.0.0.1", "port", peer.port.ToString(),
-                    "front", "polynomial.txt", "end", "polynomial.txt", "gauge", "10", "modify", "0");
-                Assert.Equal("关闭", ccd.equip.state());
-                Assert.True(ccd.equip.action("通讯打开", ""));
-                Assert.Equal("打开", ccd.equip.state());
-                Assert.Equal(18.86, (double)ccd.value("通道1", v => (double)v > 0), 6);
-                ccd.equip.action("校准到", "20");
-                Assert.Equal(20.0, (double)ccd.value("通道1", v => Math.Abs((double)v - 20) < 1e-6), 6);
-                Assert.Equal("1.140", JObject.Parse(File.ReadAllText(name + "_configuration.json"))["modify"].ToString());
-                ccd.equip.release();
-                Assert.True(wait.until(() => peer.disconnects == 1));
-            }
+            tcppeer peer = new tcppeer();
+            hosted ccd = new hosted(equip, name, "ip", "127.0.0.1", "port", peer.port.ToString(),
+                "front", "polynomial.txt", "end", "polynomial.txt", "gauge", "10", "modify", "0");
+            Assert.Equal("关闭", ccd.equip.state());
+            Assert.True(ccd.equip.action("通讯打开", ""));
+            Assert.Equal("打开", ccd.equip.state());
+            ccd.equip.action("校准到", "20");
+            Assert.True(ccd.logged("没有读数,无法校准"));
+            peer.push = frame.Concat(frame).ToArray();
+            Assert.Equal(18.86, (double)ccd.value("通道1", v => (double)v > 0), 6);
+            ccd.equip.action("校准到", "20");
+            Assert.Equal(20.0, (double)ccd.value("通道1", v => Math.Abs((double)v - 20) < 1e-6), 6);
+            Assert.Equal("1.140", JObject.Parse(File.ReadAllText(name + "_configuration.json"))["modify"].ToString());
+            byte[] single = (byte[])frame.Clone();
+            single[4] = 100;
+            peer.pushinterval = 200;
+            peer.push = single;
+            Assert.Equal(21.0, (double)ccd.value("通道1", v => Math.Abs((double)v - 21) < 1e-6), 6);
+            ccd.equip.action("通讯关闭", "");
+            ccd.equip.action("通讯打开", "");
+            Assert.True(wait.until(() => peer.disconnects == 1));
+            peer.Dispose();
+            Assert.True(wait.until(() => ccd.equip.state() == "关闭"));
         }
 
         [Fact]

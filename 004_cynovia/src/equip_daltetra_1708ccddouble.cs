@@ -97,6 +97,9 @@ namespace cynovia
                     logevent?.Invoke(m_equipname + "无法打开通讯,因为已经打开");
                     return false;
                 }
+                // A receive thread still leaving after a close ends first, so it closes its own
+                // socket and not the new one.
+                m_threadreceive?.Join();
                 try
                 {
                     JObject configuration = null;
@@ -145,6 +148,8 @@ namespace cynovia
                 {
                     // The correction adds the gap between the requested value and the current
                     // reading, e.g. target 10.000 with reading 9.985 adds 0.015 to the offset.
+                    // A reading of 0 is no reading; calibrating against it is refused.
+                    if (m_currentvalue == 0) throw new Exception(m_equipname + "没有读数,无法校准");
                     double savemodibyvalue = double.Parse(actionparameter) - m_currentvalue;
                     m_modifyvalue += savemodibyvalue;
                     JObject configuration = null;
@@ -223,24 +228,33 @@ namespace cynovia
                     {
                         byte[] bytes = new byte[4096];
                         int len = m_tcpclient.Receive(bytes);
+                        // Readable with nothing to read: the sensor has closed the link.
+                        if (len == 0) break;
                         tackledata(bytes, len);
                     }
                 }
                 catch { }
                 Thread.Sleep(10);
             }
-            // Cleanup runs on this thread, only after the loop sees the exit flag.
-            m_tcpclient.Shutdown(SocketShutdown.Both);
+            // Cleanup runs on this thread, after the loop sees the exit flag or the sensor closed
+            // the link; in the latter case the device reports closed.
+            if (m_exitthread == false)
+            {
+                m_exitthread = true;
+                stateevent?.Invoke(m_equipname, state());
+            }
+            try { m_tcpclient.Shutdown(SocketShutdown.Both); }
+            catch (SocketException) { }
             m_tcpclient.Close();
             m_tcpclient = null;
         }
         /// <summary>
-        /// Scans for frame headers; a header is followed by six bytes, and the last seven bytes of
+        /// Scans for frame headers; a header is followed by six bytes, and the last six bytes of
         /// the buffer are never taken as a header so indexes up to i+6 stay inside the buffer.
         /// </summary>
         private void tackledata(byte[] bytes, int len)
         {
-            len = len - 7;
+            len = len - 6;
             for (int i = 0; i < len; ++i)
             {
                 if (bytes[i] == 0xFA || bytes[i] == 0xFD || bytes[i] == 0xFE)

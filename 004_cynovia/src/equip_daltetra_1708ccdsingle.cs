@@ -132,6 +132,10 @@ namespace cynovia
                         logevent(m_equipname + "无法打开通讯,因为已经打开");
                     return false;
                 }
+                // Receive threads still leaving after a close end first, so they close their own
+                // sockets and not the new ones.
+                if (m_threadreceiveleft != null) m_threadreceiveleft.Join();
+                if (m_threadreceiveright != null) m_threadreceiveright.Join();
                 try
                 {
                     JObject configurationdata = null;
@@ -218,6 +222,8 @@ namespace cynovia
                     // Example: current 100.2, target 100.0 gives delta -0.2 added to
                     // m_modifyvalue. If current was 0 (an edge missing), the whole target is
                     // added.
+                    // A total of 0 is no reading; calibrating against it is refused.
+                    if (m_currentvalue == 0) throw new Exception(m_equipname + "没有读数,无法校准");
                     double deltavalue = double.Parse(actionparameter) - m_currentvalue;
                     m_modifyvalue += deltavalue;
                     JObject configurationdata = null;
@@ -319,7 +325,9 @@ namespace cynovia
                 Thread.Sleep(10);
             }
             //退出
-            m_tcpclientleft.Shutdown(SocketShutdown.Both);
+            // Shutdown fails on a link the sensor has already dropped; the socket is closed anyway.
+            try { m_tcpclientleft.Shutdown(SocketShutdown.Both); }
+            catch (SocketException) { }
             m_tcpclientleft.Close();
             m_tcpclientleft = null;
         }
@@ -344,16 +352,17 @@ namespace cynovia
                 Thread.Sleep(10);
             }
             //退出
-            m_tcpclientright.Shutdown(SocketShutdown.Both);
+            try { m_tcpclientright.Shutdown(SocketShutdown.Both); }
+            catch (SocketException) { }
             m_tcpclientright.Close();
             m_tcpclientright = null;
         }
         //处理数据左
         private void tackledataleft(byte[] bytes, int len)
         {
-            // A frame is 6 bytes starting with 0xfa; subtracting 6 keeps i+1 and i+2 in range and
-            // drops a trailing frame that begins in the last 6 bytes.
-            len = len - 6;
+            // A frame is 6 bytes starting with 0xfa; subtracting 5 keeps a whole frame after i in
+            // range, so a frame that ends the buffer is still read.
+            len = len - 5;
             for (int i = 0; i < len; i++)
             {
                 if (bytes[i] == 0xfa)
@@ -387,7 +396,7 @@ namespace cynovia
         //处理数据右
         private void tackledataright(byte[] bytes, int len)
         {
-            len = len - 6;
+            len = len - 5;
             for (int i = 0; i < len; i++)
             {
                 if (bytes[i] == 0xfa)

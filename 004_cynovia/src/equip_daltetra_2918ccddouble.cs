@@ -93,6 +93,9 @@ namespace cynovia
                     if (logevent != null) logevent(m_equipname + "无法打开通讯,因为已经打开");
                     return false;
                 }
+                // A receive thread still leaving after a close ends first, so it closes its own
+                // socket and not the new one.
+                if (m_threadreceive != null) m_threadreceive.Join();
                 try
                 {
                     JObject joconfiguration = null;
@@ -149,6 +152,8 @@ namespace cynovia
                 {
                     // Shifts the offset so the latest reading becomes the target, e.g. reading
                     // 12.340 with target 12.300 changes modify by -0.040.
+                    // A reading of 0 is no reading; calibrating against it is refused.
+                    if (m_currentvalue == 0) throw new Exception(m_equipname + "没有读数,无法校准");
                     double delta = double.Parse(actionparameter) - m_currentvalue;
                     m_modifyvalue += delta;
 
@@ -227,6 +232,8 @@ namespace cynovia
                         byte[] btsrecv = new byte[4096];
                         // Each receive is parsed alone; a frame split across two reads is lost.
                         int nrecv = m_tcpclient.Receive(btsrecv);
+                        // Readable with nothing to read: the sensor has closed the link.
+                        if (nrecv == 0) break;
                         tackledata(btsrecv, nrecv);
                     }
                 }
@@ -235,16 +242,23 @@ namespace cynovia
                 Thread.Sleep(10);
             }
             // The socket is closed here on the receive thread, not in the close action, so the
-            // close action returns before the socket is actually closed.
-            m_tcpclient.Shutdown(System.Net.Sockets.SocketShutdown.Both);
+            // close action returns before the socket is actually closed. A link the sensor closed
+            // leaves the device reporting closed.
+            if (!m_exitthread)
+            {
+                m_exitthread = true;
+                if (stateevent != null) stateevent(m_equipname, state());
+            }
+            try { m_tcpclient.Shutdown(System.Net.Sockets.SocketShutdown.Both); }
+            catch (System.Net.Sockets.SocketException) { }
             m_tcpclient.Close();
             m_tcpclient = null;
         }
         private void tackledata(byte[] bytes, int len)
         {
-            // Frames are 8 bytes starting with 0xff; stopping 8 short keeps the reads of bytes i+1
-            // to i+4 inside the received data.
-            len -= 8;
+            // Frames are 8 bytes starting with 0xff; stopping 7 short keeps a whole frame, and the
+            // reads of bytes i+1 to i+4, inside the received data.
+            len -= 7;
             for (int i = 0; i < len; ++i)
             {
                 if (bytes[i] == 0xff)

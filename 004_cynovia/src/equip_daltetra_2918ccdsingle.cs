@@ -146,6 +146,10 @@ namespace cynovia
                         logevent(m_equipname + "无法打开通讯,因为已经打开");
                     return false;
                 }
+                // Receive threads still leaving after a close end first, so they close their own
+                // sockets and not the new ones.
+                if (m_threadreceiveleft != null) m_threadreceiveleft.Join();
+                if (m_threadreceiveright != null) m_threadreceiveright.Join();
 
                 //事件
                 try
@@ -268,6 +272,8 @@ namespace cynovia
                     // total. For example, with a total of 10.050, a correction of 0.100 and a
                     // reference of 10.000, the correction becomes 0.050. The new total shows at
                     // the next timer tick.
+                    // A total of 0 is no reading; calibrating against it is refused.
+                    if (m_currentvalue == 0) throw new Exception(m_equipname + "没有读数,无法校准");
                     double diff = double.Parse(actionparameter) - (m_currentvalue);
                     m_modifyvalue = m_modifyvalue + diff;
 
@@ -376,7 +382,9 @@ namespace cynovia
             }
 
             //关闭连接
-            m_tcpclientleft.Shutdown(SocketShutdown.Both);
+            // Shutdown fails on a link the sensor has already dropped; the socket is closed anyway.
+            try { m_tcpclientleft.Shutdown(SocketShutdown.Both); }
+            catch (SocketException) { }
             m_tcpclientleft.Close();
             m_tcpclientleft = null;
         }
@@ -408,7 +416,8 @@ namespace cynovia
             }
 
             //关闭连接
-            m_tcpclientright.Shutdown(SocketShutdown.Both);
+            try { m_tcpclientright.Shutdown(SocketShutdown.Both); }
+            catch (SocketException) { }
             m_tcpclientright.Close();
             m_tcpclientright = null;
         }
@@ -417,10 +426,10 @@ namespace cynovia
         //处理左沿数据
         private void tackledataleft(byte[] bytes, int len)
         {
-            // Each record is 8 bytes starting with 0xFF, so stopping 8 short of the end keeps
-            // reads of i+1 and i+2 inside the received bytes. A record cut off at the end of one
+            // Each record is 8 bytes starting with 0xFF, so stopping 7 short of the end keeps a
+            // whole record after i inside the received bytes. A record cut off at the end of one
             // Receive is dropped, and its remainder is not joined to the next packet.
-            len = len - 8;
+            len = len - 7;
             for (int i = 0; i < len; i++)
             {
                 if (bytes[i] == 0xFF)
@@ -463,7 +472,7 @@ namespace cynovia
         {
             // This uses the same 8-byte record layout and the same table lookup as the left edge,
             // but with the right tables.
-            len = len - 8;
+            len = len - 7;
             for (int i = 0; i < len; i++)
             {
                 if (bytes[i] == 0xFF)
