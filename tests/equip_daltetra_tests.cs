@@ -68,7 +68,10 @@ namespace cynovia
         public void wave_requests_its_channel_and_shows_the_waveform()
         {
             byte[] waveform = equip_daltetra_tests.waveform();
-            using (tcppeer peer = new tcppeer(data => data.Length == 2 && data[1] == 0x0A ? waveform
+            Assert.False(new hosted(new equip_daltetra_2918ccdwave(), "wavenone", "ip", "127.0.0.1", "port", "1").equip.action("启动", "3"));
+            // the first three answers hold no frame at all
+            int requests = 0;
+            using (tcppeer peer = new tcppeer(data => data.Length == 2 && data[1] == 0x0A ? (++requests <= 3 ? new byte[waveform.Length] : waveform)
                 : data.Length == 2 && data[1] == 0x0B ? new byte[] { 0xFF, 0x00, 0x08, 1, 2, 3, 4, 5, 0 } : null))
             {
                 hosted wave = new hosted(new equip_daltetra_2918ccdwave(), "wave", "ip", "127.0.0.1", "port", peer.port.ToString());
@@ -85,7 +88,10 @@ namespace cynovia
                 Assert.True(wait.until(() => peer.receivedbytes().Length > 0));
                 Assert.Equal(new byte[] { 0x83, 0x63 }, peer.receivedbytes().Take(2).ToArray());
                 wave.equip.action("停止", null);
+                wave.equip.action("启动", "3");
                 Assert.True(wait.until(() => peer.disconnects == 1));
+                wave.equip.action("停止", null);
+                Assert.True(wait.until(() => peer.disconnects == 2));
             }
         }
 
@@ -101,6 +107,7 @@ namespace cynovia
             Assert.True(wait.until(() => filter.data.Count == 6));
             Assert.Equal(9.01, (double)filter.data.ToArray()[4].Item3, 5);
             filter.equip.action("移动平均滤波队列数量设置", "2");
+            filter.equip.action("移动平均滤波队列数量设置", "0");
             filter.equip.action("移动平均滤波阈值设置", "5");
             filter.equip.input("滤波输入通道1", 4, 13.0);
             Assert.True(wait.until(() => filter.data.Count == 7));
@@ -113,10 +120,16 @@ namespace cynovia
         }
     
         /// <summary>
-        /// 跑数：启动报参数和步长，自动跑数每步到位后记录一次边沿并走下一步，到头两个命令，停止断开各连接
+        /// 跑数：连不上即停止；启动报参数和步长，自动跑数每步到位后记录一次边沿并走下一步，到头两个命令，停止断开各连接，停止后立即再启动用新连接
         /// </summary>
         static void rundata(equip_interface equip, string name, string parameter, byte[] frame, bool single, bool wave)
         {
+            hosted unreachable = new hosted((equip_interface)Activator.CreateInstance(equip.GetType()), name + "unreachable", "motorip", "127.0.0.1", "motorport", "1",
+                "leftdataip", "127.0.0.1", "leftdataport", "1", "rightdataip", "127.0.0.1", "rightdataport", "1",
+                "doubledataip", "127.0.0.1", "doubledataport", "1", "waveip", "127.0.0.1", "waveport", "1", "interval", "2.5", "gauge", "10", "step", "0.5");
+            unreachable.equip.action("启动", "");
+            Thread.Sleep(500);
+            Assert.False(unreachable.equip.action("停止", ""));
             byte[] pushed = frame.Concat(frame).ToArray();
             byte[] waveform = equip_daltetra_tests.waveform();
             using (tcppeer motor = new tcppeer(data => data.Select(b => (byte)0x55).ToArray()))
@@ -155,7 +168,10 @@ namespace cynovia
                     peers = peers.Concat(new[] { wavepeer }).ToArray();
                 }
                 bench.equip.action("停止", "");
+                bench.equip.action("启动", "");
                 Assert.True(wait.until(() => peers.All(p => p.disconnects == 1)));
+                bench.equip.action("停止", "");
+                Assert.True(wait.until(() => peers.All(p => p.disconnects == 2)));
             }
         }
 

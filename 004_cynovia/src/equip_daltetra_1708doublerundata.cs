@@ -152,6 +152,11 @@ namespace cynovia
         /// </summary>
         private bool m_exitthread = true;
 
+        /// <summary>
+        /// The worker threads of the last start.
+        /// </summary>
+        private List<System.Threading.Thread> m_threads = new List<System.Threading.Thread>();
+
         private System.Net.Sockets.Socket m_socketmotor = null;
 
         private System.Net.Sockets.Socket m_socketdoubleccd = null;
@@ -226,6 +231,10 @@ namespace cynovia
                     if (bf != null) bf(m_equipname + "无法启动,因为已经启动");
                     return false;
                 }
+                // Threads still leaving after a stop end first, so they close their own sockets and not the
+                // new ones.
+                foreach (System.Threading.Thread old in m_threads) old.Join();
+                m_threads.Clear();
 
                 try
                 {
@@ -260,10 +269,12 @@ namespace cynovia
                         System.Threading.Thread thread = new System.Threading.Thread(querymotor);
                         thread.Name = "蓝鹏1708双沿CCD跑数设备电机管理线程";
                         thread.Start();
+                        m_threads.Add(thread);
 
                         thread = new System.Threading.Thread(queryccd);
                         thread.Name = "蓝鹏1708双沿CCD跑数设备数据分发线程";
                         thread.Start();
+                        m_threads.Add(thread);
 
                         if (bf != null) bf(m_equipname + "启动");
 
@@ -453,6 +464,8 @@ namespace cynovia
             }
             catch
             {
+                // A device that cannot be reached stops the whole bench, so it can be started again.
+                m_exitthread = true;
                 return;
             }
 
@@ -492,7 +505,8 @@ namespace cynovia
                 System.Threading.Thread.Sleep(10);
             }
 
-            m_socketmotor.Shutdown(System.Net.Sockets.SocketShutdown.Both);
+            try { m_socketmotor.Shutdown(System.Net.Sockets.SocketShutdown.Both); }
+            catch (System.Net.Sockets.SocketException) { }
             m_socketmotor.Close();
             m_socketmotor = null;
         }
@@ -515,6 +529,7 @@ namespace cynovia
             }
             catch
             {
+                m_exitthread = true;
                 return;
             }
 
@@ -589,7 +604,8 @@ namespace cynovia
                 System.Threading.Thread.Sleep(10);
             }
 
-            m_socketdoubleccd.Shutdown(System.Net.Sockets.SocketShutdown.Both);
+            try { m_socketdoubleccd.Shutdown(System.Net.Sockets.SocketShutdown.Both); }
+            catch (System.Net.Sockets.SocketException) { }
             m_socketdoubleccd.Close();
             m_socketdoubleccd = null;
         }

@@ -31,6 +31,10 @@ namespace cynovia
         /// is false and "停止" refuses while it is true.
         /// </summary>
         bool m_exitthread = true;
+        /// <summary>
+        /// The worker threads of the last start.
+        /// </summary>
+        List<Thread> m_threads = new List<Thread>();
         Socket m_socketmotor = null;
         Socket m_socketleftccd = null;
         Socket m_socketrightccd = null;
@@ -101,6 +105,10 @@ namespace cynovia
                         logevent(m_equipname + "无法启动,因为已经启动");
                     return false;
                 }
+                // Threads still leaving after a stop end first, so they close their own sockets and not the
+                // new ones.
+                foreach (Thread old in m_threads) old.Join();
+                m_threads.Clear();
                 try
                 {
                     JObject configurationjson = null;
@@ -128,9 +136,11 @@ namespace cynovia
                         Thread threadmanager = new Thread(new ThreadStart(querymotor));
                         threadmanager.Name = "示例1708单沿CCD跑数设备电机管理线程";
                         threadmanager.Start();
+                        m_threads.Add(threadmanager);
                         Thread threadseria1 = new Thread(new ThreadStart(queryccd));
                         threadseria1.Name = "示例1708单沿CCD跑数设备数据分发线程";
                         threadseria1.Start();
+                        m_threads.Add(threadseria1);
                         if (logevent != null)
                             logevent(m_equipname + "启动");
                     }
@@ -342,6 +352,8 @@ namespace cynovia
             }
             catch
             {
+                // A device that cannot be reached stops the whole bench, so it can be started again.
+                m_exitthread = true;
                 return;
             }
             // Polls with a 5 µs timeout and sleeps 10 ms per pass, so stop is noticed within about
@@ -378,7 +390,8 @@ namespace cynovia
                 Thread.Sleep(10);//10ms
             }
             //断开连接
-            m_socketmotor.Shutdown(SocketShutdown.Both);
+            try { m_socketmotor.Shutdown(SocketShutdown.Both); }
+            catch (SocketException) { }
             m_socketmotor.Close();
             m_socketmotor = null;
         }
@@ -398,6 +411,7 @@ namespace cynovia
             {
                 // If either connect fails the thread returns without closing the sockets, and no
                 // readings are produced.
+                m_exitthread = true;
                 return;
             }
             m_socketrightccd = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -408,6 +422,7 @@ namespace cynovia
             }
             catch
             {
+                m_exitthread = true;
                 return;
             }
             while (m_exitthread == false)
@@ -504,10 +519,12 @@ namespace cynovia
                 Thread.Sleep(10);//10ms
             }
             //断开连接
-            m_socketleftccd.Shutdown(SocketShutdown.Both);
+            try { m_socketleftccd.Shutdown(SocketShutdown.Both); }
+            catch (SocketException) { }
             m_socketleftccd.Close();
             m_socketleftccd = null;
-            m_socketrightccd.Shutdown(SocketShutdown.Both);
+            try { m_socketrightccd.Shutdown(SocketShutdown.Both); }
+            catch (SocketException) { }
             m_socketrightccd.Close();
             m_socketrightccd = null;
         }

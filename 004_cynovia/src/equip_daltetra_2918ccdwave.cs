@@ -76,6 +76,9 @@ namespace cynovia
                     if (logevent != null) logevent(m_equipname + "无法启动,因为已经启动");
                     return false;
                 }
+                // A polling thread still leaving after a stop ends first, so it closes its own
+                // socket and not the new one.
+                if (m_thread != null) m_thread.Join();
                 try
                 {
                     JObject jo = null;
@@ -101,6 +104,7 @@ namespace cynovia
                         Thread tackle = new Thread(new ThreadStart(querywaveandshow));
                         tackle.Name = "蓝鹏2918CCD波形展示设备数据分发线程";
                         tackle.Start();
+                        m_thread = tackle;
 
                         if (logevent != null) logevent(m_equipname + "启动");
                     }
@@ -108,6 +112,7 @@ namespace cynovia
                 catch (Exception ex)
                 {
                     if (logevent != null) logevent(ex.Message.ToString());
+                    return false;
                 }
             }
             else if (actionname == "停止")
@@ -211,6 +216,15 @@ namespace cynovia
         }
 
         private bool m_exitthread = true;
+        /// <summary>
+        /// The polling thread of the last start.
+        /// </summary>
+        private Thread m_thread = null;
+        /// <summary>
+        /// Keeps the two writes of a command together when the panel and the polling thread send
+        /// at once.
+        /// </summary>
+        private object m_sendlock = new object();
         private Socket m_tcpclient = null;
 
         /// <summary>
@@ -243,10 +257,13 @@ namespace cynovia
             data[1] = command;
             try
             {
-                m_tcpclient.Send(data);
-                data[1] = 8;  //拉低电平
-                Thread.Sleep(300);
-                m_tcpclient.Send(data);  //发送高低电平
+                lock (m_sendlock)
+                {
+                    m_tcpclient.Send(data);
+                    data[1] = 8;  //拉低电平
+                    Thread.Sleep(300);
+                    m_tcpclient.Send(data);  //发送高低电平
+                }
             }
             catch { }
         }
@@ -322,6 +339,9 @@ namespace cynovia
                                     m_len = 0;
                                 }
                             }
+                            // No whole frame in more than two frames' worth: start afresh, so the
+                            // next read still fits the buffer.
+                            if (m_len > 21760) m_len = 0;
                         }
                     }
                 }
@@ -329,7 +349,8 @@ namespace cynovia
             }
             // The thread owns the socket at shutdown, so it closes the socket only after the loop
             // sees the exit flag.
-            m_tcpclient.Shutdown(SocketShutdown.Both);
+            try { m_tcpclient.Shutdown(SocketShutdown.Both); }
+            catch (SocketException) { }
             m_tcpclient.Close();
             m_tcpclient = null;
         }

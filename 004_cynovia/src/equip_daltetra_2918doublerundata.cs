@@ -206,6 +206,10 @@ namespace cynovia
                     }
                     return false;
                 }
+                // Threads still leaving after a stop end first, so they close their own sockets and not the
+                // new ones.
+                foreach (Thread old in this.m_threads) old.Join();
+                this.m_threads.Clear();
                 try
                 {
                     JObject jObject = null;
@@ -241,12 +245,15 @@ namespace cynovia
                         Thread thread = new Thread(new ThreadStart(this.querymotor));
                         thread.Name = "蓝鹏2918双沿CCD跑数设备电机管理线程";
                         thread.Start();
+                        this.m_threads.Add(thread);
                         thread = new Thread(new ThreadStart(this.querywave));
                         thread.Name = "蓝鹏2918双沿CCD跑数设备波形展示线程";
                         thread.Start();
+                        this.m_threads.Add(thread);
                         thread = new Thread(new ThreadStart(this.queryccd));
                         thread.Name = "蓝鹏2918双沿CCD跑数设备数据分发线程";
                         thread.Start();
+                        this.m_threads.Add(thread);
                         if (this.m_logdelegate != null)
                         {
                             this.m_logdelegate(this.m_equipname + "启动");
@@ -499,6 +506,8 @@ namespace cynovia
             }
             catch
             {
+                // A device that cannot be reached stops the whole bench, so it can be started again.
+                this.m_exitthread = true;
                 return;
             }
             while (!this.m_exitthread)
@@ -541,7 +550,8 @@ namespace cynovia
                 // the connection is idle.
                 Thread.Sleep(10);
             }
-            this.m_socketmotor.Shutdown(SocketShutdown.Both);
+            try { this.m_socketmotor.Shutdown(SocketShutdown.Both); }
+            catch (SocketException) { }
             this.m_socketmotor.Close();
             this.m_socketmotor = null;
         }
@@ -583,6 +593,7 @@ namespace cynovia
             }
             catch
             {
+                this.m_exitthread = true;
                 return;
             }
             while (!this.m_exitthread)
@@ -622,6 +633,9 @@ namespace cynovia
                                     this.m_len = 0;
                                 }
                             }
+                            // No whole frame in more than two frames' worth: start afresh, so the
+                            // next read still fits the buffer.
+                            if (this.m_len > 21760) this.m_len = 0;
                         }
                     }
                 }
@@ -629,7 +643,8 @@ namespace cynovia
                 {
                 }
             }
-            this.m_socketwave.Shutdown(SocketShutdown.Both);
+            try { this.m_socketwave.Shutdown(SocketShutdown.Both); }
+            catch (SocketException) { }
             this.m_socketwave.Close();
             this.m_socketwave = null;
         }
@@ -648,6 +663,7 @@ namespace cynovia
             }
             catch
             {
+                this.m_exitthread = true;
                 return;
             }
             while (!this.m_exitthread)
@@ -716,7 +732,8 @@ namespace cynovia
                 }
                 Thread.Sleep(10);
             }
-            this.m_socketdoubleccd.Shutdown(SocketShutdown.Both);
+            try { this.m_socketdoubleccd.Shutdown(SocketShutdown.Both); }
+            catch (SocketException) { }
             this.m_socketdoubleccd.Close();
             this.m_socketdoubleccd = null;
         }
@@ -738,6 +755,11 @@ namespace cynovia
         private double m_step = 1.0;
 
         private bool m_exitthread = true;
+
+        /// <summary>
+        /// The worker threads of the last start.
+        /// </summary>
+        private List<Thread> m_threads = new List<Thread>();
 
         private Socket m_socketmotor = null;
 

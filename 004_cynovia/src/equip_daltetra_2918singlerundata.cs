@@ -24,6 +24,10 @@ namespace cynovia
         private double m_step = 1;
         private double m_interval = 0;
         private bool m_exitthread = true;
+        /// <summary>
+        /// The worker threads of the last start.
+        /// </summary>
+        private List<Thread> m_threads = new List<Thread>();
         private Socket m_socketmotor = null;
         private Socket m_socketwave = null;
         private Socket m_socketleftccd = null;
@@ -88,6 +92,10 @@ namespace cynovia
                     if (logevent != null) logevent(m_equipname + "无法启动,因为已经启动");
                     return false;
                 }
+                // Threads still leaving after a stop end first, so they close their own sockets and not the
+                // new ones.
+                foreach (Thread old in m_threads) old.Join();
+                m_threads.Clear();
                 try
                 {
                     JObject jol = null;
@@ -118,12 +126,15 @@ namespace cynovia
                         Thread th2 = new Thread(querymotor);
                         th2.Name = "蓝鹏2918单沿CCD跑数设备电机管理线程";
                         th2.Start();
+                        m_threads.Add(th2);
                         Thread th3 = new Thread(querywave);
                         th3.Name = "蓝鹏2918单沿CCD跑数设备波形展示线程";
                         th3.Start();
+                        m_threads.Add(th3);
                         Thread th4 = new Thread(queryccd);
                         th4.Name = "蓝鹏2918单沿CCD跑数设备数据分发线程";
                         th4.Start();
+                        m_threads.Add(th4);
                         if (logevent != null) logevent(m_equipname + "启动");
                     }
                 }
@@ -333,6 +344,8 @@ namespace cynovia
             }
             catch
             {
+                // A device that cannot be reached stops the whole bench, so it can be started again.
+                m_exitthread = true;
                 return;
             }
             // The threads share m_exitthread. "停止" only clears it, and each loop sees the change
@@ -369,7 +382,8 @@ namespace cynovia
                 }
                 Thread.Sleep(10);
             }
-            m_socketmotor.Shutdown(SocketShutdown.Both);
+            try { m_socketmotor.Shutdown(SocketShutdown.Both); }
+            catch (SocketException) { }
             m_socketmotor.Close();
             m_socketmotor = null;
         }
@@ -400,6 +414,7 @@ namespace cynovia
             }
             catch
             {
+                m_exitthread = true;
                 return;
             }
             while (m_exitthread == false)
@@ -418,8 +433,8 @@ namespace cynovia
                         {
                             // Bytes accumulate across polls at offset m_len1 until more than one
                             // frame's worth (10880) has arrived. Each receive asks for up to 10880
-                            // bytes, so m_len1 can reach 21760 before a frame is found; the buffer
-                            // holds 32640.
+                            // bytes, and more than 21760 without a frame is dropped, so the buffer
+                            // of 32640 always has room.
                             m_len1 += m_socketwave.Receive(m_buffer1, m_len1, 10880, SocketFlags.None);
                             if (m_len1 > 10880)
                             {
@@ -442,6 +457,9 @@ namespace cynovia
                                         m_currentdirection = 2;
                                     }
                                 }
+                                // No whole frame in more than two frames' worth: start afresh, so
+                                // the next read still fits the buffer.
+                                if (m_len1 > 21760) m_len1 = 0;
                             }
                         }
                     }
@@ -465,6 +483,7 @@ namespace cynovia
                                         m_currentdirection = 1;
                                     }
                                 }
+                                if (m_len2 > 21760) m_len2 = 0;
                             }
                         }
                     }
@@ -473,7 +492,8 @@ namespace cynovia
                 {
                 }
             }
-            m_socketwave.Shutdown(SocketShutdown.Both);
+            try { m_socketwave.Shutdown(SocketShutdown.Both); }
+            catch (SocketException) { }
             m_socketwave.Close();
             m_socketwave = null;
         }
@@ -487,8 +507,9 @@ namespace cynovia
             }
             catch
             {
-                // If either connection fails the thread ends quietly without closing its sockets.
-                // The other threads keep running and m_exitthread stays false.
+                // If either connection fails the thread ends without closing its sockets, and the
+                // bench stops with it.
+                m_exitthread = true;
                 return;
             }
 
@@ -501,6 +522,7 @@ namespace cynovia
             catch
             {
                 // If this connection fails the left socket is already open and is left open.
+                m_exitthread = true;
                 return;
             }
 
@@ -588,11 +610,13 @@ namespace cynovia
                 }
                 Thread.Sleep(10);
             }
-            m_socketleftccd.Shutdown(SocketShutdown.Both);
+            try { m_socketleftccd.Shutdown(SocketShutdown.Both); }
+            catch (SocketException) { }
             m_socketleftccd.Close();
             m_socketleftccd = null;
 
-            m_socketrightccd.Shutdown(SocketShutdown.Both);
+            try { m_socketrightccd.Shutdown(SocketShutdown.Both); }
+            catch (SocketException) { }
             m_socketrightccd.Close();
             m_socketrightccd = null;
         }

@@ -20,6 +20,7 @@ namespace cynovia
         private double m_differ1 = 0;
         private int m_interval1 = 0;
         private double m_current1 = 0;
+        private Thread m_thread1 = null;
 
         //模拟输入2
         private bool m_exit2 = true;
@@ -28,6 +29,7 @@ namespace cynovia
         private double m_differ2 = 0;
         private int m_interval2 = 0;
         private double m_current2 = 0;
+        private Thread m_thread2 = null;
 
         //模拟输入3
         private bool m_exit3 = true;
@@ -36,6 +38,7 @@ namespace cynovia
         private double m_differ3 = 0;
         private int m_interval3 = 0;
         private double m_current3 = 0;
+        private Thread m_thread3 = null;
 
         //模拟输入4
         private bool m_exit4 = true;
@@ -44,6 +47,7 @@ namespace cynovia
         private double m_differ4 = 0;
         private int m_interval4 = 0;
         private double m_current4 = 0;
+        private Thread m_thread4 = null;
 
         public equip_daltetra_led_controlpanel(equip_interface equip)
         {
@@ -79,6 +83,7 @@ namespace cynovia
                     m_max1 = double.Parse(textboxmax1.Text.Trim());
                     m_differ1 = double.Parse(textboxdiffer1.Text.Trim());
                     m_interval1 = int.Parse(textboxinterval1.Text.Trim());
+                    if (m_interval1 < 0) throw new Exception("间隔不能小于0");
                     m_current1 = m_min1;
                 }
                 catch (Exception ex)
@@ -91,15 +96,16 @@ namespace cynovia
                 // fields half set.
                 m_exit1 = false;
 
-                Thread tackle = new Thread(new ThreadStart(tackle1));
-                tackle.Start();
+                m_thread1 = new Thread(new ThreadStart(tackle1));
+                m_thread1.Start();
 
                 buttonstart1.Content = "停止";
             }
             else
             {
                 // Stopping only raises the flag; the thread exits after its current sleep, so a
-                // long interval delays the stop.
+                // long interval delays the stop. A start in the meantime runs a new thread, and
+                // the old one, no longer m_thread1, leaves after its sleep.
                 m_exit1 = true;
 
                 buttonstart1.Content = "启动";
@@ -112,7 +118,7 @@ namespace cynovia
         /// </summary>
         private void tackle1()
         {
-            while (m_exit1 == false)
+            while (m_exit1 == false && m_thread1 == Thread.CurrentThread)
             {
                 m_equip.action("模拟输入通道1", m_current1.ToString());
                 // Invoke blocks until the UI thread updates the text box, since the text box can
@@ -124,8 +130,7 @@ namespace cynovia
                 m_current1 = m_current1 + m_differ1;
                 if (m_current1 > m_max1) m_current1 = m_min1;
 
-                // The interval is in milliseconds; a negative value other than -1 throws here and
-                // ends the thread.
+                // The interval is in milliseconds; a negative one is refused at start.
                 Thread.Sleep(m_interval1);
             }
         }
@@ -140,6 +145,7 @@ namespace cynovia
                     m_max2 = double.Parse(textboxmax2.Text.Trim());
                     m_differ2 = double.Parse(textboxdiffer2.Text.Trim());
                     m_interval2 = int.Parse(textboxinterval2.Text.Trim());
+                    if (m_interval2 < 0) throw new Exception("间隔不能小于0");
                     m_current2 = m_min2;
                 }
                 catch (Exception ex)
@@ -150,8 +156,8 @@ namespace cynovia
                 }
                 m_exit2 = false;
 
-                Thread tackle = new Thread(new ThreadStart(tackle2));
-                tackle.Start();
+                m_thread2 = new Thread(new ThreadStart(tackle2));
+                m_thread2.Start();
 
                 buttonstart2.Content = "停止";
             }
@@ -164,7 +170,7 @@ namespace cynovia
         }
         private void tackle2()
         {
-            while (m_exit2 == false)
+            while (m_exit2 == false && m_thread2 == Thread.CurrentThread)
             {
                 m_equip.action("模拟输入通道2", m_current2.ToString());
                 this.Dispatcher.Invoke(new Action(() => {
@@ -188,6 +194,7 @@ namespace cynovia
                     m_max3 = double.Parse(textboxmax3.Text.Trim());
                     m_differ3 = double.Parse(textboxdiffer3.Text.Trim());
                     m_interval3 = int.Parse(textboxinterval3.Text.Trim());
+                    if (m_interval3 < 0) throw new Exception("间隔不能小于0");
                     m_current3 = m_min3;
                 }
                 catch (Exception ex)
@@ -198,8 +205,8 @@ namespace cynovia
                 }
                 m_exit3 = false;
 
-                Thread tackle = new Thread(new ThreadStart(tackle3));
-                tackle.Start();
+                m_thread3 = new Thread(new ThreadStart(tackle3));
+                m_thread3.Start();
 
                 buttonstart3.Content = "停止";
             }
@@ -212,7 +219,7 @@ namespace cynovia
         }
         private void tackle3()
         {
-            while (m_exit3 == false)
+            while (m_exit3 == false && m_thread3 == Thread.CurrentThread)
             {
                 m_equip.action("模拟输入通道3", m_current3.ToString());
                 this.Dispatcher.Invoke(new Action(() => {
@@ -236,6 +243,7 @@ namespace cynovia
                     m_max4 = double.Parse(textboxmax4.Text.Trim());
                     m_differ4 = double.Parse(textboxdiffer4.Text.Trim());
                     m_interval4 = int.Parse(textboxinterval4.Text.Trim());
+                    if (m_interval4 < 0) throw new Exception("间隔不能小于0");
                     m_current4 = m_min4;
                 }
                 catch (Exception ex)
@@ -246,8 +254,8 @@ namespace cynovia
                 }
                 m_exit4 = false;
 
-                Thread tackle = new Thread(new ThreadStart(tackle4));
-                tackle.Start();
+                m_thread4 = new Thread(new ThreadStart(tackle4));
+                m_thread4.Start();
 
                 buttonstart4.Content = "停止";
             }
@@ -260,7 +268,7 @@ namespace cynovia
         }
         private void tackle4()
         {
-            while (m_exit4 == false)
+            while (m_exit4 == false && m_thread4 == Thread.CurrentThread)
             {
                 m_equip.action("模拟输入通道4", m_current4.ToString());
                 this.Dispatcher.Invoke(new Action(() => { 

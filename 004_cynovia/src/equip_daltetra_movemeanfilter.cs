@@ -171,6 +171,10 @@ namespace cynovia
             {
                 try
                 {
+                    // The cache holds 1024 values, and an empty queue has no mean, so other lengths are
+                    // refused and the old one kept.
+                    if (Int32.Parse(actionparameter) < 1 || Int32.Parse(actionparameter) > 1024)
+                        throw new Exception(m_equipname + "移动平均滤波队列数量应为1到1024");
                     m_queuenumber = Int32.Parse(actionparameter);
                     
                     if (logevent != null)
