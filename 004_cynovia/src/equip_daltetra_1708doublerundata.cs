@@ -338,6 +338,9 @@ namespace cynovia
                 {
                     byte[] buffersend = new byte[1];
                     buffersend[0] = 0x71;
+                    // Set before Send, so an arrival byte that comes back at once still arms a CCD
+                    // sample for this step.
+                    m_motormove1step = true;
                     try
                     {
                         m_socketmotor.Send(buffersend);
@@ -345,10 +348,6 @@ namespace cynovia
                     catch
                     {
                     }
-
-                    // Set after Send, so an arrival byte that comes back before this line will not
-                    // arm a CCD sample for this step.
-                    m_motormove1step = true;
 
                     if (bf != null) bf(m_equipname + "电机前进一步,采集ccd数据");
                 }

@@ -210,15 +210,15 @@ namespace cynovia
                     //起始命令
                     Byte[] startsendport = new Byte[1];
                     startsendport[0] = 113;
+                    // Set before the send, so a quick 0x55 is not missed. If the send fails no 0x55
+                    // arrives and the loop stalls until the next step.
+                    m_motormove1step = true;
                     try
                     {
                         m_socketmotor.Send(startsendport);
                     }
                     catch
                     { }
-                    // Set after the send even if the send failed. In that case no 0x55 arrives and
-                    // the loop stalls until the next step.
-                    m_motormove1step = true;
                     if (logevent != null)
                         logevent(m_equipname + "电机前进一步,采集ccd数据");
                 }

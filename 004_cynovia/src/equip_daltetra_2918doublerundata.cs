@@ -367,6 +367,7 @@ namespace cynovia
                                             // from the motor arms one camera capture. A manual
                                             // step leaves it unset and so captures nothing.
                                             array[0] = 113;
+                                            this.m_motormove1step = true;
                                             try
                                             {
                                                 this.m_socketmotor.Send(array);
@@ -374,7 +375,6 @@ namespace cynovia
                                             catch
                                             {
                                             }
-                                            this.m_motormove1step = true;
                                             if (this.m_logdelegate != null)
                                             {
                                                 this.m_logdelegate(this.m_equipname + "电机前进一步,采集ccd数据");

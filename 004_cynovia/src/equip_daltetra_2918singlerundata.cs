@@ -212,6 +212,9 @@ namespace cynovia
                 if (m_autorundata == true)
                 {
                     byte[] bf = new byte[1] { (byte)'q' };
+                    // The flag is set before the send, so a 'U' that comes back at once is not
+                    // missed and the automatic loop goes on.
+                    m_motormove1step = true;
                     try
                     {
                         m_socketmotor.Send(bf);
@@ -219,10 +222,6 @@ namespace cynovia
                     catch
                     {
                     }
-                    // The flag is set after the send, so the arrival is expected only for this
-                    // step. If the 'U' came before this line it would be missed and the automatic
-                    // loop would stall.
-                    m_motormove1step = true;
                     if (logevent != null) logevent(m_equipname + "电机前进一步,采集ccd数据");
                 }
                 else
