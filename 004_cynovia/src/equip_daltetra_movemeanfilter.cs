@@ -173,9 +173,10 @@ namespace cynovia
                 {
                     // The cache holds 1024 values, and an empty queue has no mean, so other lengths are
                     // refused and the old one kept.
-                    if (Int32.Parse(actionparameter) < 1 || Int32.Parse(actionparameter) > 1024)
+                    int queuenumber = Int32.Parse(actionparameter);
+                    if (queuenumber < 1 || queuenumber > 1024)
                         throw new Exception(m_equipname + "移动平均滤波队列数量应为1到1024");
-                    m_queuenumber = Int32.Parse(actionparameter);
+                    m_queuenumber = queuenumber;
                     
                     if (logevent != null)
                         logevent(m_equipname + "设置移动平均滤波队列数量:" + actionparameter);
